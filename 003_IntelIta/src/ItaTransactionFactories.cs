@@ -1,0 +1,36 @@
+namespace Intel.Ita
+{
+    #region Transaction Factory Types
+    // Factories
+    public enum WampEncoding
+    {
+        /// <summary>
+        /// Only Json is ever created or carried end to end.
+        /// </summary>
+        Json,
+        MsgPack
+    };
+    
+
+    /// <summary>
+    /// One transaction is created per request, so implementations return a new instance each time.
+    /// </summary>
+    public interface IAuthTransactionFactory
+    {
+        IAuthTransaction GetAuthTransaction();
+    }
+
+    public interface IHttpTransactionFactory
+    {
+        IHttpTransaction GetHttpTransaction();
+    }
+
+    /// <summary>
+    /// The service calls this once per new WAMP session, always passing Json.
+    /// </summary>
+    public interface IWampSessionFactory
+    {
+        WampSession GetWampSession(WampEncoding encoding);
+    }
+    #endregion
+}

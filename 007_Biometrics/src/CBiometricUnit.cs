@@ -1,0 +1,127 @@
+using System;
+
+namespace Biometrics
+{
+    public class CBiometricUnit : IDisposable
+    {
+        private BioFactorTypes mFactorType;
+
+        private bool mSecureProc;
+
+        private bool mSecureCaputre;
+
+        private string mManufacturer;
+
+        private string mModel;
+
+        private bool mEnrolled;
+
+        private bool mEnabled;
+
+        /// <summary>
+        /// Until set otherwise, a unit is not secure, not enrolled, not enabled, and reports
+        /// "unknown" manufacturer and model.
+        /// </summary>
+        public CBiometricUnit(BioFactorTypes factorType)
+        {
+            this.mFactorType = factorType;
+            this.mSecureProc = false;
+            this.mSecureCaputre = false;
+            string text2 = "unknown";
+            this.mManufacturer = text2;
+            this.mModel = text2;
+            this.mEnrolled = false;
+            this.mEnabled = false;
+        }
+
+        public void setEnrolled(bool flag)
+        {
+            this.mEnrolled = flag;
+        }
+
+        public bool isEnrolled()
+        {
+            return this.mEnrolled;
+        }
+
+        /// <summary>
+        /// Reports secure processing only; the secure-capture flag is not consulted.
+        /// </summary>
+        public bool isSecure()
+        {
+            return this.mSecureProc;
+        }
+
+        public bool isEnabled()
+        {
+            return this.mEnabled;
+        }
+
+        public string toString()
+        {
+            return "";
+        }
+
+        public BioFactorTypes getFactorType()
+        {
+            return this.mFactorType;
+        }
+
+        private string getManufacturer()
+        {
+            return this.mManufacturer;
+        }
+
+        private string getModel()
+        {
+            return this.mModel;
+        }
+
+        /// <summary>
+        /// Maps a raw factor value: 16 is IRIS, 8 FINGERPRINT, 2 FACE, 4 VOICE. Any other value,
+        /// including a combination of these, becomes UNKNOWN_FACTOR.
+        /// </summary>
+        private void setFactorType(uint type)
+        {
+            if (type != 16u)
+            {
+                if (type != 8u)
+                {
+                    switch (type)
+                    {
+                    case 2u:
+                        this.mFactorType = BioFactorTypes.FACE;
+                        break;
+                    case 4u:
+                        this.mFactorType = BioFactorTypes.VOICE;
+                        break;
+                    default:
+                        this.mFactorType = BioFactorTypes.UNKNOWN_FACTOR;
+                        break;
+                    }
+                }
+                else
+                {
+                    this.mFactorType = BioFactorTypes.FINGERPRINT;
+                }
+            }
+            else
+            {
+                this.mFactorType = BioFactorTypes.IRIS;
+            }
+        }
+
+        /// <summary>
+        /// Holds no resources; subclasses override this to release their own.
+        /// </summary>
+        protected virtual void Dispose(bool disposing)
+        {
+        }
+
+        public void Dispose()
+        {
+            this.Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+    }
+}

@@ -38,4 +38,14 @@ namespace mshtml
         [DispId(1004)]
         IHTMLElement body { [MethodImpl(MethodImplOptions.InternalCall), DispId(1004)] [return: MarshalAs(UnmanagedType.Interface)] get; }
     }
+
+    [ComImport, Guid("3050F1FF-98B5-11CF-BB82-00AA00BDCE0B"), TypeIdentifier()]
+    public interface IHTMLElement
+    {
+    }
+
+    [ComImport, Guid("626FC520-A41E-11CF-A731-00A0C9082637"), TypeIdentifier()]
+    public interface IHTMLDocument
+    {
+    }
 }

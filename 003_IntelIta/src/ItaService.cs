@@ -136,6 +136,29 @@ namespace Intel.Ita
 
         public void UnregisterEndpoint(string endpoint)
         {
+            CsLibWrapper.UnregisterCapability(endpoint);
+            Unregister(endpoint);
+            lock (mHttpTransactionFactories)
+            {
+                mHttpTransactionFactories.Remove(endpoint);
+            }
+            lock (mWampSessionFactories)
+            {
+                mWampSessionFactories.Remove(endpoint);
+            }
+        }
+
+        // Drops the endpoint from the shared registrations when this instance holds it.
+        private void Unregister(string endpoint)
+        {
+            lock (mRegistrations)
+            {
+                ItaService owner;
+                if (mRegistrations.TryGetValue(endpoint, out owner) && owner == this)
+                {
+                    mRegistrations.Remove(endpoint);
+                }
+            }
         }
 
 
@@ -180,6 +203,12 @@ namespace Intel.Ita
 
         public void UnregisterAuthEndpoint(string authEndpoint)
         {
+            CsLibWrapper.UnregisterCapability(authEndpoint);
+            Unregister(authEndpoint);
+            lock (mHttpTransactionFactories)
+            {
+                mAuthTransactionFactories.Remove(authEndpoint);
+            }
         }
 
         /// <summary>

@@ -20,6 +20,22 @@ namespace Intel.Ita
         IAuthTransaction GetAuthTransaction();
     }
 
+    /// <summary>
+    /// What an authentication transaction factory hands out; the service takes it as an
+    /// AuthTransaction&lt;string&gt;.
+    /// </summary>
+    public interface IAuthTransaction
+    {
+    }
+
+    /// <summary>
+    /// What an HTTP transaction factory hands out; the service takes it as an
+    /// HttpTransaction&lt;string&gt;.
+    /// </summary>
+    public interface IHttpTransaction
+    {
+    }
+
     public interface IHttpTransactionFactory
     {
         IHttpTransaction GetHttpTransaction();

@@ -134,11 +134,73 @@ namespace Intel.ItaLib
 		private static CsItaWampMsgReceive mDelegateWampMsgReceive = null;
 
 		/// <summary>
-		/// Both pointers start null and nothing shown assigns them, so FinalizeIta passes whatever
-		/// value mCpObject holds at call time.
+		/// InitializeIta keeps the native object that the library returns; mCsObject stays null.
 		/// </summary>
 		private static unsafe CpObject* mCpObject = null;
 		private static unsafe CsObject* mCsObject = null;
+		public static unsafe void InitializeIta()
+		{
+			mDelegateProcessHttpRequest = new CsItaProcessHttpRequest(ItaProcessHttpRequest);
+			mDelegateProcessAuthTokenRequest = new CsItaProcessAuthTokenRequest(ItaProcessAuthTokenRequest);
+			mDelegateWampConnectionInit = new CsItaWampConnectionInit(ItaWampConnectionInit);
+			mDelegateWampConnectionFinalize = new CsItaWampConnectionFinalize(ItaWampConnectionFinalize);
+			mDelegateWampMsgReceive = new CsItaWampMsgReceive(ItaWampMsgReceive);
+			mDelegateItaOnConnectionStateChange = new CsItaOnConnectionStateChange(ItaOnConnectionStateChange);
+			mCpObject = Module1.Initialize(mDelegateProcessHttpRequest, mDelegateProcessAuthTokenRequest, mDelegateWampConnectionInit,
+				mDelegateWampConnectionFinalize, mDelegateWampMsgReceive, mDelegateItaOnConnectionStateChange, mCsObject);
+		}
+		public static unsafe int RegisterCapability(string capability)
+		{
+			return WithAnsi(s => Module1.RegisterCapability(mCpObject, s[0]), capability);
+		}
+		public static unsafe int UnregisterCapability(string capability)
+		{
+			return WithAnsi(s => Module1.UnregisterCapability(mCpObject, s[0]), capability);
+		}
+		public static unsafe int RegisterAuthenticationPath(string capability, string authenticationPath)
+		{
+			return WithAnsi(s => Module1.RegisterAuthenticationPath(mCpObject, s[0], s[1]), capability, authenticationPath);
+		}
+		public static unsafe int GetConnectionState()
+		{
+			return (int)Module1.GetConnectionState(mCpObject);
+		}
+		public static unsafe int SendHttpResponse(UInt64 requestId, UInt16 statusCode, string headers, string content)
+		{
+			return WithAnsi(s => Module1.SendHttpResponse(mCpObject, requestId, statusCode, s[0], s[1]), headers, content);
+		}
+		public static unsafe int SendAuthenticationResponse(UInt64 requestId, UInt16 statusCode, string headers, string content)
+		{
+			return WithAnsi(s => Module1.SendAuthenticationResponse(mCpObject, requestId, statusCode, s[0], s[1]), headers, content);
+		}
+		public static unsafe int SendWampMessage(UInt64 sessionId, string message)
+		{
+			return WithAnsi(s => Module1.SendWampMessage(mCpObject, sessionId, s[0]), message);
+		}
+		private unsafe delegate int NativeCall(sbyte*[] strings);
+		// Hands the strings to the native library as null-terminated ANSI copies that live for the call.
+		private static unsafe int WithAnsi(NativeCall call, params string[] values)
+		{
+			IntPtr[] copies = new IntPtr[values.Length];
+			sbyte*[] strings = new sbyte*[values.Length];
+			try
+			{
+				for (int i = 0; i < values.Length; i++)
+				{
+					copies[i] = Marshal.StringToHGlobalAnsi(values[i] ?? "");
+					strings[i] = (sbyte*)copies[i];
+				}
+				return call(strings);
+			}
+			finally
+			{
+				foreach (IntPtr copy in copies)
+				{
+					if (copy != IntPtr.Zero)
+						Marshal.FreeHGlobal(copy);
+				}
+			}
+		}
 		public static unsafe void FinalizeIta()
 		{
 			// Shuts the native library down; callbacks held in the delegate fields may still be

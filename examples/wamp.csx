@@ -1,0 +1,15 @@
+// Run: csharp -r:002_Intel/bin/Debug/net48/Intel.ItaLib.dll -r:003_IntelIta/bin/Debug/net48/Intel.Ita.dll examples/wamp.csx
+// Then: nc 127.0.0.1 50761   (first line: demo/echo; every later line is answered)
+using Intel.Ita;
+
+public class EchoSession : WampSession
+{
+    public EchoSession(WampEncoding encoding) : base(encoding) { }
+    public override void ReceiveMessage(IWampMessage msg) { OnSendMessage(new WampMessageJson("[\"echo\"," + ((WampMessageJson)msg).Json + "]")); }
+    public override void CloseSession(string reason) { Console.WriteLine("closed: " + reason); }
+}
+
+var ita = new ItaService();
+ita.RegisterEndpoint("demo/echo", null, null, new WampSessionFactory<EchoSession>());
+print("WAMP endpoint demo/echo on 127.0.0.1:50761; Enter stops.");
+var line = Console.ReadLine();

@@ -6,7 +6,7 @@ public class EchoSession : WampSession
 {
     public EchoSession(WampEncoding encoding) : base(encoding) { }
     public override void ReceiveMessage(IWampMessage msg) { OnSendMessage(new WampMessageJson("[\"echo\"," + ((WampMessageJson)msg).Json + "]")); }
-    public override void CloseSession(string reason) { Console.WriteLine("closed: " + reason); }
+    public override void CloseSession(string reason) { }
 }
 
 var ita = new ItaService();

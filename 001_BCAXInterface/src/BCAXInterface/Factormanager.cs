@@ -46,6 +46,22 @@ namespace BCAXInterface
         /// </summary>
         private static log4net.ILog mLog = null;
 
+        public unsafe FactorManager()
+        {
+            m_manager = new FactorManagerHandle(Module1.CreateFactorManager());
+        }
+
+        public unsafe SgxProvider GetDefaultSgxProvider()
+        {
+            LogEvent("Creating the default SGX provider", System.Diagnostics.EventLogEntryType.Information);
+            return new SgxProvider(new SgxProviderHandle(Module1.GetDefaultSgxProvider(m_manager.op_MemberSelection())));
+        }
+
+        public unsafe TransAuthProvider GetTransAuthProvider()
+        {
+            return new TransAuthProvider(new TransAuthProviderHandle(Module1.GetTransAuthProvider(m_manager.op_MemberSelection())));
+        }
+
         private void UpdateCertificate()
         {
         }

@@ -12,5 +12,11 @@ namespace BCAXInterface
             return m_ErrorCode;
         }
         protected UInt32 m_ErrorCode;
+
+        public PabeWrapperException(UInt32 errorCode, string message)
+            : base(message)
+        {
+            m_ErrorCode = errorCode;
+        }
     }
 }

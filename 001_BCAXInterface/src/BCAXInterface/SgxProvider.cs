@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Web.Script.Serialization;
 using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
@@ -51,8 +53,57 @@ namespace BCAXInterface
 
         public List<SgxPersistentStateBlob> BlobList;
 
+        private const string SECRET_INFO_PATH = "/SPECloudService/v2/biorka/secretinfo/";
+
+        internal SgxProvider(SgxProviderHandle provider)
+        {
+            m_provider = provider;
+            BlobList = new List<SgxPersistentStateBlob>();
+        }
+
         public void Placeholder()
         {
+        }
+
+        internal override unsafe std.NativeFactorProvider* GetNativeInstance(std.NativeFactorProvider* p0)
+        {
+            return (std.NativeFactorProvider*)m_provider.op_MemberSelection();
+        }
+
+        /// <summary>
+        /// Asks the provider list for the applet's authority key id, then each provider's secret,
+        /// and seals every secret into a token. BlobList holds one blob per provider; it stays
+        /// empty when the backend refuses or can't be reached.
+        /// </summary>
+        public void Provision(string restEndPoint, string providerEndPoint, string authorityKeyId)
+        {
+            BlobList = new List<SgxPersistentStateBlob>();
+            string providers = SgxRestInterface.GetDataFromBackEnd(providerEndPoint + "?authorityKeyId=" + Uri.EscapeDataString(authorityKeyId));
+            if (providers == "")
+            {
+                return;
+            }
+
+            foreach (string providerId in new JavaScriptSerializer().Deserialize<List<string>>(providers))
+            {
+                ValueType info = SgxRestInterface.GetSecretInfo(restEndPoint + SECRET_INFO_PATH + Uri.EscapeDataString(providerId));
+                if (info != null)
+                {
+                    SecretKeyInfo key = (SecretKeyInfo)info;
+                    BlobList.Add(new SgxPersistentStateBlob(key.WebUrl, Seal(Convert.FromBase64String(key.Secret)), key.TokenId, key.Certificate));
+                }
+            }
+            m_token = BlobList.FirstOrDefault();
+        }
+
+        internal unsafe byte[] Seal(byte[] secret)
+        {
+            return Module1.SealSecret(m_provider.op_MemberSelection(), secret);
+        }
+
+        public unsafe bool IsTokenValid(byte[] token)
+        {
+            return Module1.IsSgxTokenValid(m_provider.op_MemberSelection(), token);
         }
 
         [HandleProcessCorruptedStateExceptions]

@@ -31,6 +31,31 @@ namespace BCAXInterface
         }
 
         /// <summary>
+        /// Returns the body of a successful GET, or "" when the backend can't be reached or refuses.
+        /// </summary>
+        internal static string GetDataFromBackEnd(string server_url)
+        {
+            try
+            {
+                using (HttpClient client = new HttpClient())
+                {
+                    client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+                    HttpResponseMessage response = client.GetAsync(server_url).Result;
+                    if (response.IsSuccessStatusCode)
+                    {
+                        return response.Content.ReadAsStringAsync().Result;
+                    }
+                    LogEvent("Backend refused " + server_url + ": " + (int)response.StatusCode, System.Diagnostics.EventLogEntryType.Warning);
+                }
+            }
+            catch (Exception e)
+            {
+                LogEvent("Backend call failed for " + server_url + ": " + e.Message, System.Diagnostics.EventLogEntryType.Error);
+            }
+            return "";
+        }
+
+        /// <summary>
         /// Returns null when the backend response is empty; otherwise the JSON is deserialized as
         /// SecretKeyInfo and returned boxed.
         /// </summary>
@@ -46,5 +71,17 @@ namespace BCAXInterface
 
             return null;
         }
+    }
+
+    /// <summary>
+    /// One provider's secret as the backend hands it out: the web URL it serves, its token id, the
+    /// secret (base64) and its certificate (base64 DER).
+    /// </summary>
+    public struct SecretKeyInfo
+    {
+        public string WebUrl { get; set; }
+        public string TokenId { get; set; }
+        public string Secret { get; set; }
+        public string Certificate { get; set; }
     }
 }

@@ -111,6 +111,43 @@ namespace BCAXInterface
         private readonly AuthResultListenerHandle m_authResultListener;
         private bool m_Disposed;
 
+        internal unsafe TransAuthProvider(TransAuthProviderHandle provider)
+        {
+            m_tranprovider = provider;
+            AuthResultListener* listener = (AuthResultListener*)Module1.@new(8UL);
+            AuthResultListener.Construct(listener, this);
+            m_authResultListener = new AuthResultListenerHandle(listener);
+        }
+
+        internal override unsafe std.NativeFactorProvider* GetNativeInstance(std.NativeFactorProvider* p0)
+        {
+            return (std.NativeFactorProvider*)m_tranprovider.op_MemberSelection();
+        }
+
+        /// <summary>
+        /// Starts the authorisation of a challenge with a sealed SGX token and returns the engine's
+        /// session id. The result, or the error, arrives later through OnAuthResult or
+        /// OnAuthResultError.
+        /// </summary>
+        public unsafe UInt32 AuthorizeTransaction(byte[] token, byte[] challenge)
+        {
+            return Module1.AuthorizeTransaction(m_tranprovider.op_MemberSelection(), token, challenge, (AuthResultListenerBase*)m_authResultListener.Get());
+        }
+
+        public unsafe void CancelTransaction(UInt32 session)
+        {
+            Module1.CancelTransaction(m_tranprovider.op_MemberSelection(), session);
+        }
+
+        private unsafe void DestroyProvider()
+        {
+            if (!m_Disposed)
+            {
+                m_Disposed = true;
+                Module1.DestroyProvider(m_tranprovider.op_MemberSelection());
+            }
+        }
+
         /// <summary>
         /// Entry point for the native listener to deliver a result into managed event subscribers.
         /// </summary>

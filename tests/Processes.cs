@@ -10,13 +10,14 @@ public sealed class ProgramProcess : IDisposable
 {
     public static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
     readonly Process process;
+    public readonly System.Text.StringBuilder Output = new System.Text.StringBuilder();
 
     public ProgramProcess(string file, string arguments, int port, string workingDirectory = null, params string[] environment)
     {
         var start = new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = workingDirectory ?? Root };
         for (int i = 0; i < environment.Length; i += 2) start.EnvironmentVariables[environment[i]] = environment[i + 1];
         process = Process.Start(start);
-        process.OutputDataReceived += (s, e) => { };
+        process.OutputDataReceived += (s, e) => { lock (Output) Output.AppendLine(e.Data); };
         process.BeginOutputReadLine();
         var until = DateTime.Now.AddSeconds(30);
         while (true)

@@ -34,6 +34,20 @@ namespace Biometrics
             this.mEnabled = false;
         }
 
+        /// <summary>
+        /// A unit as the platform reports it.
+        /// </summary>
+        internal CBiometricUnit(WINBIO_UNIT_SCHEMA schema)
+            : this(BioFactorTypes.FT_NOT_SET)
+        {
+            setFactorType(schema.BiometricFactor);
+            this.mSecureProc = schema.SecureProcessing;
+            this.mManufacturer = schema.Manufacturer;
+            this.mModel = schema.Model;
+            this.mEnrolled = schema.Enrolled;
+            this.mEnabled = true;
+        }
+
         public void setEnrolled(bool flag)
         {
             this.mEnrolled = flag;

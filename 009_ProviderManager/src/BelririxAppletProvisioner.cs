@@ -90,7 +90,7 @@ namespace ProviderManager
 					// The enclave provisioner needs the issuer key identifier, so it can only
 					// start once BlobData is set.
 					m_EnclaveProvisioner.Initialize(GetIssuerCertSubjectKeyIdentifier(BlobData));
-					ProvisioningComplete(ProvisioningStartStatus.OK, true, false);
+					ProvisioningComplete(ProvisioningStartStatus.Success, true, false);
 
 					OnProvisioningComplete?.Invoke(true); // All steps completed successfully
 				}
@@ -458,11 +458,11 @@ namespace ProviderManager
 				ProvisioningStartStatus startStatus = ProvisioningStartStatus.Failed;
 				try
 				{
-					// A non-OK status returns early, but the finally block still reports
+					// A non-Success status returns early, but the finally block still reports
 					// completion with that status.
 					startStatus = ProvisioningStart(sync);
 					// Provisioning already requested or not required
-					if (startStatus != ProvisioningStartStatus.OK)
+					if (startStatus != ProvisioningStartStatus.Success)
 					{
 						return;
 					}

@@ -79,9 +79,9 @@ namespace ProviderManager
                 if (LoadSgxBlobStorage() && IsBlobValid())
                 {
                     m_Log.Debug("Loading from previously provisioned Blob");
-                    // Completion is reported as Started and successful, so callers see the same
+                    // Completion is reported as Success and successful, so callers see the same
                     // outcome as after a fresh provisioning run.
-                    ProvisioningComplete(ProvisioningStartStatus.Started , true);
+                    ProvisioningComplete(ProvisioningStartStatus.Success , true, false);
                     m_OnProvisioningComplete?.Invoke(true);
                     return;
                 }
@@ -105,9 +105,9 @@ namespace ProviderManager
                 try
                 {
                     provisioningStartStatus = ProvisioningStart(sync);
-                    // When ProvisioningStart does not return Started, this exits early, but the
+                    // When ProvisioningStart does not return Success, this exits early, but the
                     // finally block still reports completion with that status.
-                    if (provisioningStartStatus != ProvisioningStartStatus.Started)  // START the state machine only if it wasn't already running or disabled
+                    if (provisioningStartStatus != ProvisioningStartStatus.Success)  // START the state machine only if it wasn't already running or disabled
                     {
                         return;
                     }

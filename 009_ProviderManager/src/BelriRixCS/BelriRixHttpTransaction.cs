@@ -43,15 +43,29 @@ namespace ProviderManager.BelriRixCS
         {
             HttpResponse<string> response = new HttpResponse<string>() { Content  = ""};
             response.StatusCode = (ushort)HttpStatusCode.OK;
-            response.Headers.Add(new KeyValuePair<string, string>("Access-Control-Allow-Origin", "*"));
-            response.Headers.Add(new KeyValuePair<string, string>("Access-Control-Allow-Headers", "x-jwstoken, Content-Type"));
-            response.Headers.Add(new KeyValuePair<string, string>("Access-Control-Allow-Methods", "POST, GET, OPTIONS"));
-            response.Headers.Add(new KeyValuePair<string, string>("Access-Control-Allow-Headers", "X-PINGOTHER"));
-            response.Headers.Add(new KeyValuePair<string, string>("Access-Control-Max-Age", "100"));
-            response.Headers.Add(new KeyValuePair<string, string>("Content-Type", "text/plain"));
-            response.Headers.Add(new KeyValuePair<string, string>("Content-Length", "0"));
+            AddOptionsHeaders(response.Headers);
 
             OnSendHttpResponse(response);
+        }
+
+        // The CORS headers of an OPTIONS answer; the authentication answer sends the same.
+        internal static void AddOptionsHeaders(List<KeyValuePair<string, string>> headers)
+        {
+            headers.Add(new KeyValuePair<string, string>("Access-Control-Allow-Origin", "*"));
+            headers.Add(new KeyValuePair<string, string>("Access-Control-Allow-Headers", "x-jwstoken, Content-Type"));
+            headers.Add(new KeyValuePair<string, string>("Access-Control-Allow-Methods", "POST, GET, OPTIONS"));
+            headers.Add(new KeyValuePair<string, string>("Access-Control-Allow-Headers", "X-PINGOTHER"));
+            headers.Add(new KeyValuePair<string, string>("Access-Control-Max-Age", "100"));
+            headers.Add(new KeyValuePair<string, string>("Content-Type", "text/plain"));
+            headers.Add(new KeyValuePair<string, string>("Content-Length", "0"));
+        }
+
+        // Reads the session id from the query of a session URI, e.g. "belririxment/getassertion?17".
+        protected static bool TryGetSessionId(HttpRequest<string> request, out uint sessionId)
+        {
+            sessionId = 0;
+            int query = request.Uri.IndexOf('?');
+            return query >= 0 && uint.TryParse(request.Uri.Substring(query + 1), out sessionId);
         }
 
         protected void SendJsonResponse(string content)

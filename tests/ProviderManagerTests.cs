@@ -98,7 +98,7 @@ public class ProviderManagerTests : IClassFixture<PaymentService>
         string answer = service.Send(HttpMethod.Get, "getbiometriccaps");
         Assert.StartsWith("200 ", answer);
         var caps = JObject.Parse(answer.Substring(4));
-        Assert.Equal(32 / 2, ((string)caps["DeviceInfo"]).Length);
+        Assert.Equal(16, ((string)caps["DeviceInfo"]).Length);
         Assert.Equal("3", (string)caps["SecurityInfo"]);
         Assert.Equal(2, (int)caps["BiometricUnits"].Single()["factorType"]);
         Assert.True((bool)caps["BiometricUnits"].Single()["isEnrolled"]);

@@ -14,7 +14,8 @@ namespace ProviderManager
             log4net.Config.XmlConfigurator.Configure();
             BelririxBcaProvisioner enclaveProvisioner = new BelririxBcaProvisioner(Provisioner.Provisioner.BackendServer);
             BelririxAppletProvisioner appletProvisioner = new BelririxAppletProvisioner(Provisioner.Provisioner.BackendServer);
-            BelriRixRequestHandler handler = new BelriRixRequestHandler(appletProvisioner, enclaveProvisioner);
+            // The handler answers the Mediator's events, which keep it alive.
+            new BelriRixRequestHandler(appletProvisioner, enclaveProvisioner);
 
             appletProvisioner.Initialize(enclaveProvisioner);
             Mediator.GetInstance().ConnectWithITA();
@@ -23,7 +24,6 @@ namespace ProviderManager
             Console.CancelKeyPress += (sender, e) => { e.Cancel = true; stop.Set(); };
             stop.WaitOne();
             Mediator.GetInstance().DisconnectITA();
-            GC.KeepAlive(handler);
         }
     }
 }

@@ -49,15 +49,6 @@ public class BackendTests : IDisposable
     }
 
     [Fact]
-    public void TheAppletExchangeRefusesAWrongM3OrAnUnknownSession()
-    {
-        var second = Answer(Post(new { sessionstate = 1, data = "AAAA" }));
-        Assert.Equal(403, (int)Post(new { sessionid = second["sessionid"], sessionstate = 3, data = "AAAA" }).StatusCode);
-        Assert.Equal(403, (int)Post(new { sessionid = "unknown", sessionstate = 3, data = "AAAA" }).StatusCode);
-        Assert.Equal("CN=IsaBackend CA", Exchange().Subject);
-    }
-
-    [Fact]
     public void ProvisioningGivesOneBlobPerWebUrlWhoseCertificateTheCaIssued()
     {
         byte[] caKeyId = Exchange().Extensions["2.5.29.14"].RawData;

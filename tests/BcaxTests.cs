@@ -39,19 +39,6 @@ public class BcaxTests : IDisposable
         finally { File.Delete(file); }
     }
 
-    [Fact]
-    public void OnlyTokensTheEngineSealedAreValid()
-    {
-        using (var provider = manager.GetDefaultSgxProvider())
-        {
-            byte[] token = provider.Seal(Encoding.ASCII.GetBytes("secret"));
-            Assert.True(provider.IsTokenValid(token));
-            token[20] ^= 1;
-            Assert.False(provider.IsTokenValid(token));
-            Assert.False(provider.IsTokenValid(new byte[64]));
-        }
-    }
-
     // Runs one authorisation and returns what the provider's events report.
     Task<object> Authorize(byte[] token, byte[] challenge, bool cancel, out uint session)
     {

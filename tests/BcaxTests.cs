@@ -27,9 +27,9 @@ public class BcaxTests : IDisposable
         string file = Path.GetTempFileName();
         try
         {
-            new SgxPersistentStateBlob { Url = "https://shop.example", Token = new byte[] { 1, 2, 3 }, TokenId = "t1", Certificate = "Y2VydA==", ExpirationDate = "1/1/2030" }.ToFile(file);
+            new SgxPersistentStateBlob("https://shop.example", new byte[] { 1, 2, 3 }, "t1", "Y2VydA==") { ExpirationDate = "1/1/2030" }.ToFile(file);
             var blob = SgxPersistentStateBlob.FromFile(file);
-            Assert.Equal(new object[] { "https://shop.example", "t1", "Y2VydA==", "1/1/2030", false }, new object[] { blob.Url, blob.TokenId, blob.Certificate, blob.ExpirationDate, blob.IsProvisioned });
+            Assert.Equal(new object[] { "https://shop.example", "t1", "Y2VydA==", "1/1/2030", true }, new object[] { blob.Url, blob.TokenId, blob.Certificate, blob.ExpirationDate, blob.IsProvisioned });
             Assert.Equal(new byte[] { 1, 2, 3 }, blob.Token);
 
             File.WriteAllText(file, "<SgxPersistentStateBlob><Token>");

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using Intel.Ita;
 using Intel.ItaLib;
 using Xunit;
@@ -43,6 +44,12 @@ public class EchoSession : WampSession
     {
         lock (Closed) Closed.Add(reason);
     }
+}
+
+// Raises the relay's callbacks as the native library does.
+public class RelayCallbacks : CsLibWrapper
+{
+    public static int WampInit(string endpoint) { return raise_OnWampConnectionInit(99, 0, 0, endpoint); }
 }
 
 public class ItaRelayTests
@@ -104,6 +111,52 @@ public class ItaRelayTests
         Assert.Throws<EndpointAlreadyRegistered>(() => WithEndpoint("svc/dup", null, () => Ita.RegisterEndpoint("svc/dup", null)));
     }
 
+    [Fact]
+    public void AnEndpointWithoutFactoriesAnswers404AndOpensNoWampSession()
+    {
+        Ita.RegisterEndpoint("bare/one", null);
+        try
+        {
+            Assert.Equal("404 ", Get("bare/one"));
+            Assert.Equal(0, RelayCallbacks.WampInit("bare/one"));
+        }
+        finally { Ita.UnregisterEndpoint("bare/one"); }
+    }
+
+    [Fact]
+    public void AnAbandonedServiceIsCollected()
+    {
+        Assert.Equal(Intel.Ita.ConnectionState.Connected, Ita.ConnectionState);
+        var abandoned = new WeakReference(null);
+        var thread = new Thread(() => abandoned.Target = new ItaService());
+        thread.Start();
+        thread.Join();
+        GC.Collect();
+        GC.WaitForPendingFinalizers();
+        Assert.False(abandoned.IsAlive);
+    }
+
+    [Fact]
+    public void WampIdsStayRandomWhenDrawnOnSeveralThreads()
+    {
+        Parallel.For(0, 4, t => { for (int i = 0; i < 200000; i++) Helpers.GenerateRandomWampId(); });
+        Assert.Equal(100, Enumerable.Range(0, 100).Select(i => Helpers.GenerateRandomWampId()).Distinct().Count());
+    }
+
+    [Fact]
+    public void ARegistrationLeftHalfDoneIsRepeatedWhole()
+    {
+        Ita.RegisterAuthEndpoint("auth/belririxment", new AuthTransactionFactory<KeyCheck>());
+        var servicer = new ProviderManager.BelriRixCS.BelriRixServicer();
+        servicer.Start(Ita);
+        try
+        {
+            for (int i = 0; i < 100 && Get("belririxment/getbiometriccaps").StartsWith("404"); i++) Thread.Sleep(100);
+            Assert.Equal("500 Device capabilities unavailable", Get("belririxment/getbiometriccaps"));
+        }
+        finally { servicer.Stop(); }
+    }
+
     static TcpClient OpenWamp(string endpoint, out StreamReader reader, out StreamWriter writer)
     {
         var client = new TcpClient("127.0.0.1", 50771);
@@ -118,9 +171,9 @@ public class ItaRelayTests
     {
         var finalized = new ManualResetEventSlim();
         WrapperDelegateWampConnectionFinalize onFinalize = (id, details, reason) => { finalized.Set(); return 0; };
-        CsLibWrapper.OnWampConnectionFinalize += onFinalize;
         WithEndpoint("wamp/echo", null, () =>
         {
+            CsLibWrapper.OnWampConnectionFinalize += onFinalize;
             StreamReader reader; StreamWriter writer;
             using (OpenWamp("wamp/echo/sub", out reader, out writer))
             {
@@ -128,6 +181,10 @@ public class ItaRelayTests
                 Assert.Equal("echo: [1,\"hello\"]", reader.ReadLine());
             }
             Assert.True(finalized.Wait(5000));
+            lock (EchoSession.Closed) EchoSession.Closed.Clear();
+            CsLibWrapper.FinalizeIta();
+            CsLibWrapper.InitializeIta();
+            Assert.Empty(EchoSession.Closed);
         }, new WampSessionFactory<EchoSession>());
         CsLibWrapper.OnWampConnectionFinalize -= onFinalize;
     }

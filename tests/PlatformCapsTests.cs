@@ -81,13 +81,20 @@ public class ConfigDetectorTests : IDisposable
     }
 
     [Fact]
-    public void SetWithCommitNowKeepsNoBackupAndMissingValueStartsFromFido()
+    public void SetWithCommitNowKeepsNoBackupMissingValueStartsFromFidoAndAFailedWriteIsFalse()
     {
         Store(null);
         using (var detector = new ConfigDetector())
             detector.SetFeatureConfig(0x2, true);
         Assert.Equal(3, Read("IocEnableFeatures"));
         Assert.Null(Read("IocEnableFeaturesBackup"));
+
+        Store(1);
+        using (var detector = new ConfigDetector())
+        {
+            Registry.LocalMachine.DeleteSubKeyTree(SubKey);
+            Assert.False(detector.SetFeatureConfig(0x2, true));
+        }
     }
 
     [Fact]
@@ -110,7 +117,7 @@ public class ConfigDetectorTests : IDisposable
     }
 
     [Fact]
-    public void OobeBitsClearTheirFeatureAndModifierReplacesTheFlags()
+    public void OobeBitsClearTheirFeatureModifierReplacesTheFlagsAndASubFeatureSetsFido()
     {
         Store(0x301);
         using (var detector = new ConfigDetector())
@@ -127,7 +134,12 @@ public class ConfigDetectorTests : IDisposable
 
         using (var detector = new ConfigDetector())
             detector.SetFeatureConfig(0x80000100, true);
-        Assert.Equal(0, Read("IocEnableFeatures"));
+        Assert.Equal(0x101, Read("IocEnableFeatures"));
+
+        Store(0x2);
+        using (var detector = new ConfigDetector())
+            detector.SetFeatureConfig(0x100, true);
+        Assert.Equal(0x103, Read("IocEnableFeatures"));
     }
 
     [Fact]

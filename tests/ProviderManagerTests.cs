@@ -136,7 +136,7 @@ public class ProviderManagerTests : IClassFixture<PaymentService>
     }
 
     [Fact]
-    public void ProvisionedBlobsAreAcceptedAgainAfterARestart()
+    public void ProvisionedBlobsAreAcceptedAgainAfterARestartUnlessATokenIsForeign()
     {
         string[] blobs = { Path.Combine(PaymentService.BlobDirectory, "AppletBlob.json"), Path.Combine(PaymentService.BlobDirectory, "SgxBlob.json") };
         DateTime[] written = blobs.Select(File.GetLastWriteTimeUtc).ToArray();
@@ -147,5 +147,15 @@ public class ProviderManagerTests : IClassFixture<PaymentService>
             Assert.Equal(2, service.Service.Output.ToString().Split('\n').Count(line => line.Contains("Loading from previously provisioned Blob")));
         string session = Session(RequestMatch("{\"webUrl\":\"https://shop.example\",\"Challenge\":\"c\",\"factorType\":\"FINGERPRINT\"}"));
         Assert.StartsWith("200 ", service.Send(HttpMethod.Get, "getassertion?" + session));
+
+        // A first blob whose token the engine did not seal makes the enclave provision again.
+        var stored = JObject.Parse(File.ReadAllText(blobs[1]));
+        stored["SgxBlobList"][0]["Token"] = Convert.ToBase64String(new byte[64]);
+        File.WriteAllText(blobs[1], stored.ToString());
+        written[1] = File.GetLastWriteTimeUtc(blobs[1]);
+        service.Service.Dispose();
+        service.Start();
+        for (int i = 0; i < 100 && File.GetLastWriteTimeUtc(blobs[1]) == written[1]; i++) Thread.Sleep(100);
+        Assert.NotEqual(written[1], File.GetLastWriteTimeUtc(blobs[1]));
     }
 }

@@ -10,8 +10,8 @@ namespace Intel.Ita
     public class Helpers
     {
         /// <summary>
-        /// Shared Random instance; System.Random is not thread-safe, so concurrent callers of
-        /// GenerateRandomWampId can corrupt its state.
+        /// Shared Random instance; System.Random is not thread-safe, so GenerateRandomWampId
+        /// draws from it under its lock.
         /// </summary>
         private static readonly Random _idRandom = new Random();
         public static String HeadersToString(List<KeyValuePair<string, string>> headerPairs)
@@ -30,7 +30,10 @@ namespace Intel.Ita
         {
             var bytes = new byte[8];
             // Fills all 64 bits before shifting.
-            _idRandom.NextBytes(bytes);
+            lock (_idRandom)
+            {
+                _idRandom.NextBytes(bytes);
+            }
             // Shifting right by 11 leaves 53 bits, so the result is at most 2^53 - 1 and stays
             // exact when carried as a JSON number (double).
             return BitConverter.ToUInt64(bytes, 0) >> 11;

@@ -83,6 +83,15 @@ namespace Intel.Ita
         // endpoints with ITA
         public void RegisterEndpoint(string endpoint, string authEndpoint, IHttpTransactionFactory transactionFactory = null, IWampSessionFactory sessionFactory = null)
         {
+            // A duplicate is refused before the native registration can change its auth path.
+            lock (mRegistrations)
+            {
+                if (mRegistrations.ContainsKey(endpoint))
+                {
+                    throw new EndpointAlreadyRegistered();
+                }
+            }
+
             // First do the underlying ITA register
             try
             {
@@ -108,8 +117,7 @@ namespace Intel.Ita
             // Now add the I2aService instance to the registered endpoints and factories
             lock (mRegistrations)
             {
-                // The duplicate check runs after the native registration, so a duplicate endpoint
-                // has already been registered natively by the time this throws.
+                // Checked again, as another thread may have registered the endpoint meanwhile.
                 if (mRegistrations.ContainsKey(endpoint))
                 {
                     throw new EndpointAlreadyRegistered();
@@ -166,6 +174,14 @@ namespace Intel.Ita
         // endpoints with ITA
         public void RegisterAuthEndpoint(string authEndpoint, IAuthTransactionFactory authTransactionFactory)
         {
+            lock (mRegistrations)
+            {
+                if (mRegistrations.ContainsKey(authEndpoint))
+                {
+                    throw new EndpointAlreadyRegistered("Authentication endpoint already registered");
+                }
+            }
+
             // First do the underlying ITA register
             try
             {
@@ -253,8 +269,10 @@ namespace Intel.Ita
                     CsLibWrapper.OnWampConnectionFinalize += InternalStaticProcessWampConnectionFinalize;
                 } 
                 // Added under the same lock, so a concurrent second constructor always sees a
-                // count of at least 1.
-                ItaService.mInstances.Add(this);
+                // count of at least 1. The list holds it weakly, so an abandoned instance is
+                // finalized.
+                mSelf = new WeakReference(this);
+                ItaService.mInstances.Add(mSelf);
             }
         }
 
@@ -265,13 +283,18 @@ namespace Intel.Ita
         {
             lock (mInstances)
             {
-                ItaService.mInstances.Remove(this);
-                // Only the last instance tears down the library, and it detaches only the
-                // connection-state handler; the other handlers stay attached.
+                ItaService.mInstances.Remove(mSelf);
+                // Only the last instance tears down the library and detaches the handlers that
+                // the first instance attached, so a later first instance attaches them once.
                 if (ItaService.mInstances.Count == 0)
                 {
                     CsLibWrapper.FinalizeIta();
                     CsLibWrapper.OnConnStateChange -= InternalStaticConnectionStateChange;
+                    CsLibWrapper.OnProcessHttpRequest -= InternalStaticProcessHttpRequest;
+                    CsLibWrapper.OnProcessAuthTokenRequest -= InternalStaticProcessAuthenticationRequest;
+                    CsLibWrapper.OnWampConnectionInit -= InternalStaticProcessWampConnectionInit;
+                    CsLibWrapper.OnWampMsgReceive -= InternalStaticProcessWampMsgReceive;
+                    CsLibWrapper.OnWampConnectionFinalize -= InternalStaticProcessWampConnectionFinalize;
                 }
             }
         }
@@ -301,7 +324,7 @@ namespace Intel.Ita
             {
                 // Takes a snapshot so handlers can create or drop instances without deadlocking on
                 // mInstances.
-                connCallbackInstances = new List<ItaService>(ItaService.mInstances);
+                connCallbackInstances = ItaService.mInstances.Select(instance => instance.Target as ItaService).Where(instance => instance != null).ToList();
             }
 
             foreach (ItaService I2a in connCallbackInstances)
@@ -316,9 +339,14 @@ namespace Intel.Ita
             // If ITA connection is lost, close all existing wamp sessions
             if ((ConnectionState)state == ConnectionState.NotConnected)
             {
-                // Enumerated without locking mWampSessions. Closed sessions are not removed from
+                // A copy taken under the lock is enumerated. Closed sessions are not removed from
                 // the maps here.
-                foreach (WampSession session in mWampSessions.Values)
+                List<WampSession> sessions;
+                lock (mWampSessions)
+                {
+                    sessions = new List<WampSession>(mWampSessions.Values);
+                }
+                foreach (WampSession session in sessions)
                 {
                     session.CloseSession("Connection closed");
                 }
@@ -486,10 +514,16 @@ namespace Intel.Ita
         // and dispatches the request.
         private void InternalProcessHttpRequest(UInt64 RequestId, string VerbIn, string ResourceIn, string HeadersIn, string ContentIn, string CroppedUri)
         {
-            // Throws KeyNotFoundException when the route is registered to this instance without an
-            // HTTP factory entry, and the 'as' cast yields null for transactions that are not
-            // HttpTransaction<string>.
-            var session = mHttpTransactionFactories[CroppedUri].GetHttpTransaction() as HttpTransaction<string>;
+            // A route without an HTTP factory, or one whose transaction is not
+            // HttpTransaction<string>, is answered 404.
+            IHttpTransactionFactory factory;
+            mHttpTransactionFactories.TryGetValue(CroppedUri, out factory);
+            var session = factory?.GetHttpTransaction() as HttpTransaction<string>;
+            if (session == null)
+            {
+                CsLibWrapper.SendHttpResponse(RequestId, 404, String.Empty, String.Empty);
+                return;
+            }
             var responseAcceptor = new InternalSendHttpResponseAcceptor(RequestId);
             // Subscribed before processing begins, so a synchronous response is not lost.
             session.SendHttpResponse += responseAcceptor.SendHttpResponse;
@@ -621,8 +655,14 @@ namespace Intel.Ita
                 return 0;
             }
 
-            // Entity is the exact registered key; a null sessionFactory for that key throws here.
-            WampSession session = mWampSessionFactories[Entity].GetWampSession(encoding);
+            // Entity is the exact registered key; an endpoint without a session factory opens no
+            // session.
+            IWampSessionFactory factory;
+            if (!mWampSessionFactories.TryGetValue(Entity, out factory) || factory == null)
+            {
+                return 1;
+            }
+            WampSession session = factory.GetWampSession(encoding);
             // Must be wired before the session goes into the maps and can receive messages,
             // because OnSendMessage throws when nothing has subscribed.
             session.ProcessSendMessage += ItaService.InternalStaticProcessWampMsgSend;
@@ -638,7 +678,16 @@ namespace Intel.Ita
 
         private static int InternalStaticProcessWampConnectionFinalize(UInt64 SessionId, string Details, string Reason)
         {
-            // Sessions are not removed from either map when a connection finalizes.
+            // The session leaves both maps when its connection finalizes.
+            lock (mWampSessions)
+            {
+                WampSession session;
+                if (mWampSessions.TryGetValue(SessionId, out session))
+                {
+                    mWampSessions.Remove(SessionId);
+                    mWampSessionsReverse.Remove(session);
+                }
+            }
             return 0;
         }
 
@@ -695,9 +744,9 @@ namespace Intel.Ita
 
             // Parse the resource route from long resource uri
             var resourceRoute = Endpoint;
-            // Matches either the exact key or a key followed by '/'. SingleOrDefault throws if two
-            // registered keys both match, e.g. "a" and "a/b" for "a/b/c".
-            var Entity = copyOfRegistrations.Keys.SingleOrDefault(key => resourceRoute == key || resourceRoute.StartsWith(key + "/"));
+            // Matches either the exact key or a key followed by '/'. When two registered keys both
+            // match, e.g. "a" and "a/b" for "a/b/c", the longer one is taken.
+            var Entity = copyOfRegistrations.Keys.Where(key => resourceRoute == key || resourceRoute.StartsWith(key + "/")).OrderByDescending(key => key.Length).FirstOrDefault();
             if (Entity != null)
             {
                 // Passes the matched key rather than the full URI, so the factory lookup uses the
@@ -722,7 +771,10 @@ namespace Intel.Ita
 
         // List of instances of this class type.  Use it to dispatch class level
         // events to all instances
-        private static List<ItaService> mInstances = new List<ItaService>();
+        private static List<WeakReference> mInstances = new List<WeakReference>();
+
+        // This instance's entry in mInstances.
+        private WeakReference mSelf;
 
         /**********************************************************************
          * Instance level items.  All instance methods are either factory classes

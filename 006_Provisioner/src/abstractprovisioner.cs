@@ -374,46 +374,49 @@ namespace Provisioner
 
             if (startStatus == ProvisioningStartStatus.Success)
             {
-                
-
-                m_ProvisioningActive = ProvisioningActiveStatus.NotActive;
-
-                if (success)
+                // The slot and the state are changed under m_stateLock, so a start on another thread
+                // sees both or neither, and this completion can not overwrite its state.
+                lock (m_stateLock)
                 {
-                    newState = ProvisioningStatus.COMPLETE;
-                }
-                else
-                {
-                    if (sync)
+                    m_ProvisioningActive = ProvisioningActiveStatus.NotActive;
+
+                    if (success)
                     {
-                        newState = ProvisioningStatus.FAILED;
+                        newState = ProvisioningStatus.COMPLETE;
                     }
                     else
                     {
-                        // start retry depending on state.
-                        if (delay >= 0)
+                        if (sync)
                         {
-                            // try again with delay based on state. keep monitor on.
+                            newState = ProvisioningStatus.FAILED;
                         }
                         else
                         {
-                            newState = ProvisioningStatus.FAILED;
-                            m_Log.Error("Async provisioning failed. no more retry attempts, provisioning terminated");
+                            // start retry depending on state.
+                            if (delay >= 0)
+                            {
+                                // try again with delay based on state. keep monitor on.
+                            }
+                            else
+                            {
+                                newState = ProvisioningStatus.FAILED;
+                                m_Log.Error("Async provisioning failed. no more retry attempts, provisioning terminated");
+                            }
                         }
                     }
-                }
 
-                // Leaving IN_PROGRESS, whether to COMPLETE or FAILED, detaches the network
-                // monitor. An async failure that still has delays keeps the state and the monitor.
-                if (newState != m_ProvisioningState)
-                {
-                    m_Log.Debug(String.Format("State change: {0} -> {1}", m_ProvisioningState, newState));
-                    m_ProvisioningState = newState;
-                    if (!sync && m_NaceHandler != null)
+                    // Leaving IN_PROGRESS, whether to COMPLETE or FAILED, detaches the network
+                    // monitor. An async failure that still has delays keeps the state and the monitor.
+                    if (newState != m_ProvisioningState)
                     {
-                        m_Log.Debug("disable network monitor");
-                        NetworkChange.NetworkAvailabilityChanged -= m_NaceHandler;
-                        m_NaceHandler = null;
+                        m_Log.Debug(String.Format("State change: {0} -> {1}", m_ProvisioningState, newState));
+                        m_ProvisioningState = newState;
+                        if (!sync && m_NaceHandler != null)
+                        {
+                            m_Log.Debug("disable network monitor");
+                            NetworkChange.NetworkAvailabilityChanged -= m_NaceHandler;
+                            m_NaceHandler = null;
+                        }
                     }
                 }
             }
@@ -674,9 +677,9 @@ namespace Provisioner
 
         /// <summary>
         /// The file name is appended to the directory with no separator, so the directory string is
-        /// expected to end with one.
+        /// expected to end with one. Returns false when the blob could not be stored.
         /// </summary>
-        protected void WriteProvisionBlob<T>(T blob, string fileName) where T : class
+        protected bool WriteProvisionBlob<T>(T blob, string fileName) where T : class
         {
             try
             {
@@ -685,11 +688,13 @@ namespace Provisioner
 
                 File.WriteAllText(m_ProgramDataDirectory + fileName, serializedBlob);
                 m_Log.Debug("Blob data has been stored successfully.");
+                return true;
             }
             catch (Exception ex)
             {
                 m_Log.Error("EXCEPTION While writing the blob -:", ex);
             }
+            return false;
         }
 
         /// <summary>

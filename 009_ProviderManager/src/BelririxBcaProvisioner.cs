@@ -119,12 +119,12 @@ namespace ProviderManager
                         {
                             provider.Provision(m_RestEndPoint, SGX_PROVIDER_ENDPOINT,
                                 Convert.ToBase64String(m_AuthorityKeyId));
-                            // Success here means only that at least one blob came back. The blobs
-                            // are stored before completion is reported.
+                            // Success means that at least one blob came back and was stored, before
+                            // completion is reported.
                             success = (provider.BlobList.Count > 0); 
                             if (success)
                             {
-                                WriteSgxProvisionBlobList(provider.BlobList);
+                                success = WriteSgxProvisionBlobList(provider.BlobList);
                             }
                             else
                             {
@@ -271,14 +271,15 @@ namespace ProviderManager
                 manager = new FactorManager();
                 provider = manager.GetDefaultSgxProvider();
 
-                // Each blob's token is checked in turn, and isvalid is reassigned on every pass.
-                // An empty list leaves it false.
+                // Each blob's token is checked in turn; the first invalid one ends the check with
+                // false. An empty list leaves it false.
                 foreach (var blobitem in m_BlobData.SgxBlobList)
                 {
                     isvalid = provider.IsTokenValid(blobitem.Token );
                     if (!isvalid)
                     {
                         m_Log.Warn("Invalid BCA-SgxBlob token.");
+                        break;
                     }
                 }
             }
@@ -309,7 +310,7 @@ namespace ProviderManager
         }
         #region Sgx Data Write/Read IO.
 
-        private void WriteSgxProvisionBlobList(List<SgxPersistentStateBlob> blobList)
+        private bool WriteSgxProvisionBlobList(List<SgxPersistentStateBlob> blobList)
         {
             try
             {
@@ -327,13 +328,18 @@ namespace ProviderManager
                 // later loads return these blobs without reading the file.
                 m_BlobData = new SgxBlobStorage();
                 m_BlobData.SgxBlobList = blobList;
-                WriteProvisionBlob(m_BlobData, ModuleConstants.SgxBlobFileName);
+                if (!WriteProvisionBlob(m_BlobData, ModuleConstants.SgxBlobFileName))
+                {
+                    return false;
+                }
                 m_Log.Debug("BCA-SgxBlob data has been stored successfully.");
+                return true;
             }
             catch (Exception ex)
             {
                 m_Log.Error("Oops..!", ex);
             }
+            return false;
         }
 
         public bool LoadSgxProviderBlobFromId(string providerId)
@@ -347,8 +353,13 @@ namespace ProviderManager
                     return false;
                 }
                 // TokenId is matched against the given provider id. The first matching blob
-                // becomes m_SgxBlob.
+                // becomes m_SgxBlob; with none, m_SgxBlob becomes null and false is returned.
                 m_SgxBlob = m_BlobData.SgxBlobList.FirstOrDefault(x => x.TokenId == providerId);
+                if (m_SgxBlob == null)
+                {
+                    m_Log.Warn("BCA-SgxBlob was NOT found");
+                    return false;
+                }
                 m_Log.Debug("we have the needed BCA-SgxBlob");
                 return true;
             }

@@ -3,7 +3,7 @@
 // (default http://127.0.0.1:50760/) and ItaWampAddress (default 127.0.0.1:50761), an HTTP
 // listener that relays requests for registered capabilities to the callbacks, and a line-based
 // TCP listener for WAMP sessions (first line: the endpoint; then one message a line). Finalize
-// stops both and reports ITA_DISCONNECTED.
+// stops both, reports ITA_DISCONNECTED and then closes the WAMP sessions.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -158,9 +158,9 @@ internal unsafe class ItaRelay
     {
         m_HttpListener.Close();
         m_WampListener.Stop();
+        m_StateChange(CpConnectionState.ITA_DISCONNECTED, m_CsObject);
         foreach (TcpClient client in m_Sessions.Values)
             client.Close();
-        m_StateChange(CpConnectionState.ITA_DISCONNECTED, m_CsObject);
     }
 
     public int Register(string capability)

@@ -66,10 +66,10 @@ namespace BCAXInterface
         public string ExpirationDate { get { return m_ExpirationDate; } set { m_ExpirationDate = value; } }
 
         /// <summary>
-        /// IsProvisioned has no setter, so XmlSerializer neither writes nor restores it, and a blob
-        /// loaded by FromFile always reports false.
+        /// The setter lets XmlSerializer write and restore the flag, so a blob loaded by FromFile
+        /// reports what was saved.
         /// </summary>
-        public bool IsProvisioned { [return: MarshalAs(UnmanagedType.U1)] get { return m_isProvisioned; } }
+        public bool IsProvisioned { [return: MarshalAs(UnmanagedType.U1)] get { return m_isProvisioned; } set { m_isProvisioned = value; } }
         /// <summary>
         /// FileMode.Create truncates an existing file, so a failed serialization can leave it
         /// partly written.

@@ -172,11 +172,8 @@ namespace PlatformCaps
 
             f_Bits = modifyFeatureBits(f_Bits, fm_Bits);
 
-            // Write errors are swallowed, so true means only that a key handle was present, not
-            // that the value was stored.
-            setFeatureRegistry(f_Bits);
-
-            return true;
+            // True only when the value was stored.
+            return setFeatureRegistry(f_Bits);
         }
 
         public void CommitFeatureConfig()
@@ -241,7 +238,7 @@ namespace PlatformCaps
             return f_Bits;
         }
 
-        void setFeatureRegistry(UInt32 f_Bits)
+        Boolean setFeatureRegistry(UInt32 f_Bits)
         {
             try
             {
@@ -249,8 +246,9 @@ namespace PlatformCaps
             }
             catch (Exception)
             {
-                return;
+                return false;
             }
+            return true;
         }
 
         enum RegistryStatus
@@ -295,7 +293,7 @@ namespace PlatformCaps
 
             /* Master Fido bit must always be enabled if enabling
             * any other Fido bit */
-            if (((fm_Bits & (ConnectMicrosoftOOBEBit | FacialRecognitionOOBEBit)) != 0) && ((fm_Bits & FidoBit) == 0))
+            if (((fm_Bits & (ConnectMicrosoftBit | FacialRecognitionBit)) != 0) && ((fm_Bits & FidoBit) == 0))
                 fm_Bits = fm_Bits | FidoBit;
 
             if ((fm_Bits & ModifierBitModifierBit) != 0)

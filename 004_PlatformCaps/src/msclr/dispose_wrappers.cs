@@ -24,8 +24,12 @@ namespace msclr
 
         [HandleProcessCorruptedStateExceptions]
         protected virtual void Dispose (Boolean A_0) {
-            // Both branches free the same pointer. _ptr is not reset afterwards, so a second
-            // Dispose frees it again.
+            // Both branches free the same pointer. _ptr is reset afterwards, so a second
+            // Dispose frees nothing.
+            if (_ptr == null)
+            {
+                return;
+            }
             if (A_0)
             {
                 NativeHeap.Free((void*)_ptr);
@@ -34,6 +38,7 @@ namespace msclr
             {
                 do_cleanups_noexcept();
             }
+            _ptr = null;
         }
 
         #region IDisposable Members
@@ -84,11 +89,11 @@ namespace msclr
 
         void free_resource()
         {
-            // _ip keeps its value after the free, so a second Dispose passes it to FreeHGlobal
-            // again.
+            // _ip is reset after the free, so a second Dispose passes nothing to FreeHGlobal.
             if (_ip != IntPtr.Zero)
             {
                  Marshal.FreeHGlobal(_ip);
+                 _ip = IntPtr.Zero;
             }
         }
         

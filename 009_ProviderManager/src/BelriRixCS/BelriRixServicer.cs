@@ -68,8 +68,10 @@ namespace ProviderManager.BelriRixCS
                 catch (EndpointAlreadyRegistered e)
                 {
                     m_Log.Error("Endpoint Already Registered", e);
-                    // Counted as success, but m_ConnectionState stays unchanged here.
-                    return RegisterStatus.RegisterSuccess;
+                    // Left over from an attempt that stopped part way: removed, so that the retry
+                    // registers every endpoint.
+                    UnregisterEndpoints();
+                    return RegisterStatus.RegisterErrorRetry;
                 }
 
                 catch (EndpointRegistrationUnavailableException e)

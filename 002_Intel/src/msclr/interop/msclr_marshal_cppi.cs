@@ -120,10 +120,11 @@ namespace msclr.interop
     }
     void FreeString()
     {
-      // A zero handle is skipped, but _ip is not reset after freeing, so a second Dispose would
-      // free the same block again.
+      // A zero handle is skipped, and _ip is reset after freeing, so a second Dispose frees
+      // nothing.
       if (_ip != System.IntPtr.Zero)
         System.Runtime.InteropServices.Marshal.FreeHGlobal(_ip);
+      _ip = System.IntPtr.Zero;
     }
 
     [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions]

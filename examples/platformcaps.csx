@@ -1,4 +1,4 @@
-// Run: csharp -r:004_PlatformCaps/bin/Debug/net48/PlatformCaps.dll examples/platformcaps.csx
+// Run: csharp -r:PlatformCaps/bin/Debug/net48/PlatformCaps.dll examples/platformcaps.csx
 using Microsoft.Win32;
 using PlatformCaps;
 

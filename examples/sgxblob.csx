@@ -1,4 +1,4 @@
-// Run: csharp -r:001_BCAXInterface/bin/Debug/net48/BCAXInterface.dll examples/sgxblob.csx
+// Run: csharp -r:BCAXInterface/bin/Debug/net48/BCAXInterface.dll examples/sgxblob.csx
 using BCAXInterface;
 
 var file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "sgxblob.xml");

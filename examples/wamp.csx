@@ -1,4 +1,4 @@
-// Run: csharp -r:002_Intel/bin/Debug/net48/Intel.ItaLib.dll -r:003_IntelIta/bin/Debug/net48/Intel.Ita.dll examples/wamp.csx
+// Run: csharp -r:Intel.ItaLib/bin/Debug/net48/Intel.ItaLib.dll -r:Intel.Ita/bin/Debug/net48/Intel.Ita.dll examples/wamp.csx
 // Then: nc 127.0.0.1 50761   (first line: demo/echo; every later line is answered)
 using Intel.Ita;
 

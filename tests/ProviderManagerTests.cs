@@ -25,7 +25,7 @@ public sealed class PaymentService : IDisposable
         if (Directory.Exists(BlobDirectory)) Directory.Move(BlobDirectory, saved);
         backend = ProgramProcess.Backend(backendPort, "https://shop.example", "https://bank.example");
         Directory.CreateDirectory(directory);
-        foreach (string file in Directory.GetFiles(Path.Combine(ProgramProcess.Root, "009_ProviderManager/bin/Debug/net48")))
+        foreach (string file in Directory.GetFiles(Path.Combine(ProgramProcess.Root, "ProviderManager/bin/Debug/net48")))
             File.Copy(file, Path.Combine(directory, Path.GetFileName(file)));
         string config = Path.Combine(directory, "ProviderManager.exe.config");
         File.WriteAllText(config, File.ReadAllText(config).Replace("50780", backendPort.ToString()).Replace("50760", httpPort.ToString()).Replace("50761", wampPort.ToString()));

@@ -1,4 +1,4 @@
-using b;
+using CrtImplementationDetails;
 using msclr.interop;
 using std;
 using System;
@@ -9,7 +9,7 @@ using System.Runtime.ConstrainedExecution;
 using System.Security;
 using System.Threading;
 
-namespace b
+namespace CrtImplementationDetails
 {
   /// <summary>
   /// A stack, so handlers run last-registered first at unload, undoing initialization in reverse

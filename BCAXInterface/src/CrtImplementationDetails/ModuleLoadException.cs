@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.Serialization;
 
-namespace b
+namespace CrtImplementationDetails
 {
     /// <summary>
     /// Raised when the native module fails to load; it is serializable so it can cross AppDomain

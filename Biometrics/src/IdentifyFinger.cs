@@ -12,7 +12,7 @@ namespace Biometrics
         {
             // Logged before the call, so the handle is recorded even if cancellation throws.
             mLog.WarnFormat("Biometrics::IdentifyFinger::Cancel WinBioCancel: Session Handle: {0}", (object)mSessionHandle);
-            Module1.WinBioCancel(mSessionHandle);
+            WinBio.WinBioCancel(mSessionHandle);
         }
     }
 }

@@ -21,7 +21,7 @@ namespace Biometrics
         {
             List<CBiometricUnit> units = new List<CBiometricUnit>();
             WINBIO_UNIT_SCHEMA[] schemas;
-            int hr = Module1.WinBioEnumBiometricUnits(out schemas);
+            int hr = WinBio.WinBioEnumBiometricUnits(out schemas);
             if (hr != 0)
             {
                 mLog.ErrorFormat("WinBioEnumBiometricUnits failed: 0x{0:X8}", hr);

@@ -1,6 +1,6 @@
 // Stand-in for the native factor engine behind BCAXInterface (secure enclave and secure
 // biometric match), compiled into that assembly: the native types that the managed wrappers point
-// at and the Module1 functions that they call. A secret is sealed into a token with a sealing key
+// at and the BcaEngine functions that they call. A secret is sealed into a token with a sealing key
 // that the engine keeps in CommonApplicationData/BcaEngine (so tokens survive restarts) and only
 // tokens sealed with it are recognised. A transaction authorisation finishes after the user's
 // "finger" (the delay in milliseconds of the environment setting BCAENGINE_MATCH_DELAY_MS, 2000 by
@@ -37,7 +37,7 @@ namespace Intel.Pabe.Factor
     internal struct AuthResultListenerBase { }
 }
 
-internal static unsafe class Module1
+internal static unsafe class BcaEngine
 {
     public const uint ERROR_INVALID_DATA = 13;
     public const uint ERROR_CANCELLED = 1223;

@@ -18,7 +18,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Intel.ItaLib;
 
-internal static unsafe class Module1
+internal static unsafe class NativeItaLib
 {
     private static readonly ConcurrentDictionary<IntPtr, ItaRelay> s_Relays = new ConcurrentDictionary<IntPtr, ItaRelay>();
 

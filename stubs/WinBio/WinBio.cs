@@ -17,7 +17,7 @@ namespace Biometrics
         public string Model;
     }
 
-    internal static class Module1
+    internal static class WinBio
     {
         public static int WinBioEnumBiometricUnits(out WINBIO_UNIT_SCHEMA[] units)
         {

@@ -7,7 +7,7 @@ namespace BCAXInterface
         /// </summary>
         public static void BcaDeinit()
         {
-            unsafe { Module1.BcaDeinit_unsafe(); }
+            unsafe { BcaEngine.BcaDeinit_unsafe(); }
         }
 
         /// <summary>
@@ -18,7 +18,7 @@ namespace BCAXInterface
         public static uint BcaOnPowerEvent(uint dwEventType)
         {
             // The second native argument is always passed as null from here.
-            unsafe { return Module1.BcaOnPowerEvent_unsafe(dwEventType, null); }
+            unsafe { return BcaEngine.BcaOnPowerEvent_unsafe(dwEventType, null); }
         }
     }
 }

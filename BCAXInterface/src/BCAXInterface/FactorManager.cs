@@ -48,18 +48,18 @@ namespace BCAXInterface
 
         public unsafe FactorManager()
         {
-            m_manager = new FactorManagerHandle(Module1.CreateFactorManager());
+            m_manager = new FactorManagerHandle(BcaEngine.CreateFactorManager());
         }
 
         public unsafe SgxProvider GetDefaultSgxProvider()
         {
             LogEvent("Creating the default SGX provider", System.Diagnostics.EventLogEntryType.Information);
-            return new SgxProvider(new SgxProviderHandle(Module1.GetDefaultSgxProvider(m_manager.op_MemberSelection())));
+            return new SgxProvider(new SgxProviderHandle(BcaEngine.GetDefaultSgxProvider(m_manager.op_MemberSelection())));
         }
 
         public unsafe TransAuthProvider GetTransAuthProvider()
         {
-            return new TransAuthProvider(new TransAuthProviderHandle(Module1.GetTransAuthProvider(m_manager.op_MemberSelection())));
+            return new TransAuthProvider(new TransAuthProviderHandle(BcaEngine.GetTransAuthProvider(m_manager.op_MemberSelection())));
         }
 
         private void UpdateCertificate()

@@ -18,7 +18,7 @@ internal unsafe partial class FactorManagerHandle
     private void DestroyHandle()
     {
         if (m_sharedptr != null)
-            Module1.ReleaseShared(m_sharedptr);
+            BcaEngine.ReleaseShared(m_sharedptr);
         m_sharedptr = null;
     }
 
@@ -43,7 +43,7 @@ internal unsafe partial class SgxProviderHandle
     private void DestroyHandle()
     {
         if (m_sharedptr != null)
-            Module1.ReleaseShared(m_sharedptr);
+            BcaEngine.ReleaseShared(m_sharedptr);
         m_sharedptr = null;
     }
 
@@ -68,7 +68,7 @@ internal unsafe partial class TransAuthProviderHandle
     private void DestroyHandle()
     {
         if (m_sharedptr != null)
-            Module1.ReleaseShared(m_sharedptr);
+            BcaEngine.ReleaseShared(m_sharedptr);
         m_sharedptr = null;
     }
 

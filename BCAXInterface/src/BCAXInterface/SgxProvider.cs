@@ -98,12 +98,12 @@ namespace BCAXInterface
 
         internal unsafe byte[] Seal(byte[] secret)
         {
-            return Module1.SealSecret(m_provider.op_MemberSelection(), secret);
+            return BcaEngine.SealSecret(m_provider.op_MemberSelection(), secret);
         }
 
         public unsafe bool IsTokenValid(byte[] token)
         {
-            return Module1.IsSgxTokenValid(m_provider.op_MemberSelection(), token);
+            return BcaEngine.IsSgxTokenValid(m_provider.op_MemberSelection(), token);
         }
 
         [HandleProcessCorruptedStateExceptions]

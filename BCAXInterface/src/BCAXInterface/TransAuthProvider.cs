@@ -47,8 +47,8 @@ internal unsafe class AuthResultListenerHandle : IDisposable
         if (listener != null)
         {
             // The listener must be torn down before its memory is freed.
-            Module1.DestroyAuthResultListener((AuthResultListenerBase*)listener);
-            Module1.delete((void*)listener, 8UL);
+            BcaEngine.DestroyAuthResultListener((AuthResultListenerBase*)listener);
+            BcaEngine.delete((void*)listener, 8UL);
         }
         // Cleared so that a second Dispose finds null and does not free the memory again.
         m_ptr = null;
@@ -59,8 +59,8 @@ internal unsafe class AuthResultListenerHandle : IDisposable
         BCAXInterface.AuthResultListener* listener = m_ptr;
         if (listener != null)
         {
-            Module1.DestroyAuthResultListener((AuthResultListenerBase*)listener);
-            Module1.delete((void*)listener, 8UL);
+            BcaEngine.DestroyAuthResultListener((AuthResultListenerBase*)listener);
+            BcaEngine.delete((void*)listener, 8UL);
         }
         m_ptr = null;
     }
@@ -114,7 +114,7 @@ namespace BCAXInterface
         internal unsafe TransAuthProvider(TransAuthProviderHandle provider)
         {
             m_tranprovider = provider;
-            AuthResultListener* listener = (AuthResultListener*)Module1.@new(8UL);
+            AuthResultListener* listener = (AuthResultListener*)BcaEngine.@new(8UL);
             AuthResultListener.Construct(listener, this);
             m_authResultListener = new AuthResultListenerHandle(listener);
         }
@@ -131,12 +131,12 @@ namespace BCAXInterface
         /// </summary>
         public unsafe UInt32 AuthorizeTransaction(byte[] token, byte[] challenge)
         {
-            return Module1.AuthorizeTransaction(m_tranprovider.op_MemberSelection(), token, challenge, (AuthResultListenerBase*)m_authResultListener.Get());
+            return BcaEngine.AuthorizeTransaction(m_tranprovider.op_MemberSelection(), token, challenge, (AuthResultListenerBase*)m_authResultListener.Get());
         }
 
         public unsafe void CancelTransaction(UInt32 session)
         {
-            Module1.CancelTransaction(m_tranprovider.op_MemberSelection(), session);
+            BcaEngine.CancelTransaction(m_tranprovider.op_MemberSelection(), session);
         }
 
         private unsafe void DestroyProvider()
@@ -144,7 +144,7 @@ namespace BCAXInterface
             if (!m_Disposed)
             {
                 m_Disposed = true;
-                Module1.DestroyProvider(m_tranprovider.op_MemberSelection());
+                BcaEngine.DestroyProvider(m_tranprovider.op_MemberSelection());
             }
         }
 

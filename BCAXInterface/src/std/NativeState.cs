@@ -16,7 +16,7 @@ namespace std
         [SpecialName]
         public static unsafe void ReleaseNative(NativeState* A_0)
         {
-            Module1.ReleaseNativeBlock((NativeBlock*)A_0);
+            BcaEngine.ReleaseNativeBlock((NativeBlock*)A_0);
         }
 
         private long _mptr;

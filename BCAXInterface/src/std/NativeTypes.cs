@@ -15,13 +15,13 @@ namespace std
         [SpecialName]
         public static unsafe void CopyFromNative(NativeObject* A_0, NativeObject* A_1)
         {
-            Module1.CopyNativeObject(A_0, A_1);
+            BcaEngine.CopyNativeObject(A_0, A_1);
         }
 
         [SpecialName]
         public static unsafe void DestroyNative(NativeObject* A_0)
         {
-            Module1.DestroyNativeObject(A_0);
+            BcaEngine.DestroyNativeObject(A_0);
         }
     }
 }
@@ -38,6 +38,6 @@ public struct PabeException
     [SpecialName]
     public static unsafe void CopyFromNative(PabeException* A_0, PabeException* A_1)
     {
-        Module1.CopyPabeException(A_0, A_1);
+        BcaEngine.CopyPabeException(A_0, A_1);
     }
 }

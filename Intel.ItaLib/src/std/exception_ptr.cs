@@ -20,13 +20,13 @@ namespace std
 		{
 			// Copy and destroy go through native helpers because the payload is reference counted
 			// on the native side.
-			Module1.__ExceptionPtrCopy(target, source);
+			NativeItaLib.__ExceptionPtrCopy(target, source);
 		}
 
 		[SpecialName]
 		public unsafe static void DestroyExceptionPtr(exception_ptr* exceptionPtr)
 		{
-			Module1.__ExceptionPtrDestroy(exceptionPtr);
+			NativeItaLib.__ExceptionPtrDestroy(exceptionPtr);
 		}
 	}
 }

@@ -35,7 +35,7 @@ namespace msclr.interop
             /// </summary>
             public static unsafe string marshal_as(std.NativeString* _from, System.Collections.Generic.LinkedList<object> _clean_up_list)
             {
-                return Module1.NativeStringToManaged(_from);
+                return BcaEngine.NativeStringToManaged(_from);
             }
         }
 
@@ -98,12 +98,12 @@ namespace msclr.interop
 
         private void DestroyHandle()
         {
-            Module1.FreeNativeMemory((void*)this._ptr);
+            BcaEngine.FreeNativeMemory((void*)this._ptr);
         }
 
         private void FinalizeHandle()
         {
-            Module1.FreeNativeMemory((void*)this._ptr);
+            BcaEngine.FreeNativeMemory((void*)this._ptr);
         }
 
         [HandleProcessCorruptedStateExceptions]
@@ -115,7 +115,7 @@ namespace msclr.interop
             }
             else
             {
-                Module1.FreeNativeMemory((void*)_ptr);
+                BcaEngine.FreeNativeMemory((void*)_ptr);
             }
         }
 

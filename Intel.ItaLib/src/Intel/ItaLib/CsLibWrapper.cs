@@ -146,36 +146,36 @@ namespace Intel.ItaLib
 			mDelegateWampConnectionFinalize = new CsItaWampConnectionFinalize(ItaWampConnectionFinalize);
 			mDelegateWampMsgReceive = new CsItaWampMsgReceive(ItaWampMsgReceive);
 			mDelegateItaOnConnectionStateChange = new CsItaOnConnectionStateChange(ItaOnConnectionStateChange);
-			mCpObject = Module1.Initialize(mDelegateProcessHttpRequest, mDelegateProcessAuthTokenRequest, mDelegateWampConnectionInit,
+			mCpObject = NativeItaLib.Initialize(mDelegateProcessHttpRequest, mDelegateProcessAuthTokenRequest, mDelegateWampConnectionInit,
 				mDelegateWampConnectionFinalize, mDelegateWampMsgReceive, mDelegateItaOnConnectionStateChange, mCsObject);
 		}
 		public static unsafe int RegisterCapability(string capability)
 		{
-			return WithAnsi(s => Module1.RegisterCapability(mCpObject, s[0]), capability);
+			return WithAnsi(s => NativeItaLib.RegisterCapability(mCpObject, s[0]), capability);
 		}
 		public static unsafe int UnregisterCapability(string capability)
 		{
-			return WithAnsi(s => Module1.UnregisterCapability(mCpObject, s[0]), capability);
+			return WithAnsi(s => NativeItaLib.UnregisterCapability(mCpObject, s[0]), capability);
 		}
 		public static unsafe int RegisterAuthenticationPath(string capability, string authenticationPath)
 		{
-			return WithAnsi(s => Module1.RegisterAuthenticationPath(mCpObject, s[0], s[1]), capability, authenticationPath);
+			return WithAnsi(s => NativeItaLib.RegisterAuthenticationPath(mCpObject, s[0], s[1]), capability, authenticationPath);
 		}
 		public static unsafe int GetConnectionState()
 		{
-			return (int)Module1.GetConnectionState(mCpObject);
+			return (int)NativeItaLib.GetConnectionState(mCpObject);
 		}
 		public static unsafe int SendHttpResponse(UInt64 requestId, UInt16 statusCode, string headers, string content)
 		{
-			return WithAnsi(s => Module1.SendHttpResponse(mCpObject, requestId, statusCode, s[0], s[1]), headers, content);
+			return WithAnsi(s => NativeItaLib.SendHttpResponse(mCpObject, requestId, statusCode, s[0], s[1]), headers, content);
 		}
 		public static unsafe int SendAuthenticationResponse(UInt64 requestId, UInt16 statusCode, string headers, string content)
 		{
-			return WithAnsi(s => Module1.SendAuthenticationResponse(mCpObject, requestId, statusCode, s[0], s[1]), headers, content);
+			return WithAnsi(s => NativeItaLib.SendAuthenticationResponse(mCpObject, requestId, statusCode, s[0], s[1]), headers, content);
 		}
 		public static unsafe int SendWampMessage(UInt64 sessionId, string message)
 		{
-			return WithAnsi(s => Module1.SendWampMessage(mCpObject, sessionId, s[0]), message);
+			return WithAnsi(s => NativeItaLib.SendWampMessage(mCpObject, sessionId, s[0]), message);
 		}
 		private unsafe delegate int NativeCall(sbyte*[] strings);
 		// Hands the strings to the native library as null-terminated ANSI copies that live for the call.
@@ -205,7 +205,7 @@ namespace Intel.ItaLib
 		{
 			// Shuts the native library down; callbacks held in the delegate fields may still be
 			// reached by native code until this returns.
-			Module1.Finalize(mCpObject);
+			NativeItaLib.Finalize(mCpObject);
 		}
 		/// <summary>
 		/// The HTTP handler's result is discarded and 0 is always returned to the native side,

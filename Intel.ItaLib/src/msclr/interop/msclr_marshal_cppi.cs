@@ -69,11 +69,11 @@ namespace msclr.interop
     {
       // DestructBuffer, FinalizeBuffer and Dispose all release the same pointer, so two of these
       // on one instance would free it twice.
-      Module1.yg(_ptr);
+      NativeItaLib.FreeNativeMemory(_ptr);
     }
     unsafe void FinalizeBuffer()
     {
-      Module1.yg(_ptr);
+      NativeItaLib.FreeNativeMemory(_ptr);
     }
 
     /// <summary>
@@ -85,7 +85,7 @@ namespace msclr.interop
     {
       if (disposing) {
         // Free unmanaged objects
-        Module1.yg(_ptr);
+        NativeItaLib.FreeNativeMemory(_ptr);
       } 
       else {
         FinalizeBuffer();

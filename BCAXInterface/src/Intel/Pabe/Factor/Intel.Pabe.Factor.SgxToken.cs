@@ -19,13 +19,13 @@ namespace Intel.Pabe.Factor
         [SpecialName]
         public static unsafe void CopyFromNative(SgxToken* A_0, SgxToken* A_1)
         {
-            Module1.CopySgxToken(A_0, A_1);
+            BcaEngine.CopySgxToken(A_0, A_1);
         }
 
         [SpecialName]
         public static unsafe void DestroyNative(SgxToken* A_0)
         {
-            Module1.DestroySgxToken(A_0);
+            BcaEngine.DestroySgxToken(A_0);
         }
 
         private long _mptr;

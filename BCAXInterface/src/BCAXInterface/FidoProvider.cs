@@ -15,9 +15,9 @@ internal unsafe partial class FidoProviderHandle : IDisposable
     }
 
     [HandleProcessCorruptedStateExceptions]
-    protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+    protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
     {
-        if (A_0)
+        if (disposing)
         {
             DestroyHandle();
         }
@@ -46,9 +46,9 @@ namespace BCAXInterface
         /// if that step throws.
         /// </summary>
         [HandleProcessCorruptedStateExceptions]
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 try
                 {

@@ -15,10 +15,10 @@ internal unsafe partial class SgxProviderHandle : IDisposable
     private std.NativeSgxProviderPtr* m_sharedptr;
 
     [HandleProcessCorruptedStateExceptions]
-    protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+    protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
     {
         // True means an explicit Dispose call; false means the finalizer path.
-        if (A_0)
+        if (disposing)
         {
             DestroyHandle();
         }
@@ -107,9 +107,9 @@ namespace BCAXInterface
         }
 
         [HandleProcessCorruptedStateExceptions]
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 // Only an explicit Dispose releases the native handle; the finalizer path does
                 // nothing here.

@@ -14,9 +14,9 @@ namespace std
     internal struct NativeState
     {
         [SpecialName]
-        public static unsafe void ReleaseNative(NativeState* A_0)
+        public static unsafe void ReleaseNative(NativeState* state)
         {
-            BcaEngine.ReleaseNativeBlock((NativeBlock*)A_0);
+            BcaEngine.ReleaseNativeBlock((NativeBlock*)state);
         }
 
         private long _mptr;

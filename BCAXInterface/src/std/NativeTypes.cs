@@ -13,15 +13,15 @@ namespace std
         private long _mptr;
 
         [SpecialName]
-        public static unsafe void CopyFromNative(NativeObject* A_0, NativeObject* A_1)
+        public static unsafe void CopyFromNative(NativeObject* target, NativeObject* source)
         {
-            BcaEngine.CopyNativeObject(A_0, A_1);
+            BcaEngine.CopyNativeObject(target, source);
         }
 
         [SpecialName]
-        public static unsafe void DestroyNative(NativeObject* A_0)
+        public static unsafe void DestroyNative(NativeObject* native)
         {
-            BcaEngine.DestroyNativeObject(A_0);
+            BcaEngine.DestroyNativeObject(native);
         }
     }
 }
@@ -36,8 +36,8 @@ public struct PabeException
     private long _mptr;
 
     [SpecialName]
-    public static unsafe void CopyFromNative(PabeException* A_0, PabeException* A_1)
+    public static unsafe void CopyFromNative(PabeException* target, PabeException* source)
     {
-        BcaEngine.CopyPabeException(A_0, A_1);
+        BcaEngine.CopyPabeException(target, source);
     }
 }

@@ -348,9 +348,9 @@ namespace PlatformCaps
                 }
             }
         }
-        protected virtual void Dispose(bool A_0)
+        protected virtual void Dispose(bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 if (m_registryKey != null) { 
                     m_registryKey.Close();

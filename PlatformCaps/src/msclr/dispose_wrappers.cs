@@ -23,14 +23,14 @@ namespace msclr
         }
 
         [HandleProcessCorruptedStateExceptions]
-        protected virtual void Dispose (Boolean A_0) {
+        protected virtual void Dispose (Boolean disposing) {
             // Both branches free the same pointer. _ptr is reset afterwards, so a second
             // Dispose frees nothing.
             if (_ptr == null)
             {
                 return;
             }
-            if (A_0)
+            if (disposing)
             {
                 NativeHeap.Free((void*)_ptr);
             }
@@ -71,8 +71,8 @@ namespace msclr
         // Implement IDisposable::Dispose, this function can
         // be overridden in a derived class
         [HandleProcessCorruptedStateExceptions]
-        protected virtual void Dispose (Boolean A_0) {
-            if (A_0)
+        protected virtual void Dispose (Boolean disposing) {
+            if (disposing)
         {
             free_resource();
         }

@@ -22,8 +22,8 @@ namespace msclr
         {
         }
 
-        protected virtual void Dispose (Boolean A_0) {
-            if (A_0)
+        protected virtual void Dispose (Boolean disposing) {
+            if (disposing)
             {
                 do_cleanups();
             }

@@ -67,9 +67,9 @@ namespace msclr.interop
              }
          }
 
-         protected virtual void Dispose([MarshalAs(UnmanagedType.U1)]  bool A_0)
+         protected virtual void Dispose([MarshalAs(UnmanagedType.U1)]  bool disposing)
          {
-             if (A_0)
+             if (disposing)
              {
                  CleanUp();
              }
@@ -107,9 +107,9 @@ namespace msclr.interop
         }
 
         [HandleProcessCorruptedStateExceptions]
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if (!A_0)
+            if (!disposing)
             {
                 FinalizeHandle();
             }
@@ -155,9 +155,9 @@ namespace msclr.interop
         }
 
         [HandleProcessCorruptedStateExceptions]
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if (!A_0)
+            if (!disposing)
             {
                 this.FreeGlobal();
             }

@@ -17,15 +17,15 @@ namespace Intel.Pabe.Factor
     internal struct SgxToken
     {
         [SpecialName]
-        public static unsafe void CopyFromNative(SgxToken* A_0, SgxToken* A_1)
+        public static unsafe void CopyFromNative(SgxToken* target, SgxToken* source)
         {
-            BcaEngine.CopySgxToken(A_0, A_1);
+            BcaEngine.CopySgxToken(target, source);
         }
 
         [SpecialName]
-        public static unsafe void DestroyNative(SgxToken* A_0)
+        public static unsafe void DestroyNative(SgxToken* token)
         {
-            BcaEngine.DestroySgxToken(A_0);
+            BcaEngine.DestroySgxToken(token);
         }
 
         private long _mptr;

@@ -12,32 +12,32 @@ namespace PlatformCaps
             me_fw_major_version = 0;
             me_fw_minor_version = 0;
         }
-    public Boolean IOCCapableForInstall(Boolean BelriRixFeatureEnbled, Boolean FidoFeatureEnabled)
+    public Boolean IOCCapableForInstall(Boolean BelriRixFeatureEnabled, Boolean FidoFeatureEnabled)
     {
         try
         {
-            int amt_enabled = EnableSGX();
-            int me_enabled = MECapable();
+            int sgx_status = EnableSGX();
+            int me_status = MECapable();
 
-            // EnableSGX and MECapable are read only through their return codes. 0 or 1 from the
-            // first, and 0 from the second, count as success.
-            bool me_capable = ((amt_enabled == 0) || (amt_enabled == 1)) ? true : false;
-            bool amt_sku = (me_enabled == 0) ? true : false;
+            // EnableSGX and MECapable are read only through their return codes. Enabled or
+            // NeedsReboot from the first, and Supported from the second, count as success.
+            bool sgx_enabled = (sgx_status == (int)EnabledRes.Enabled) || (sgx_status == (int)EnabledRes.NeedsReboot);
+            bool me_capable = me_status == (int)PlatformCaps.MECapable.Supported;
 
             // If at least Secure payment is enable, then make sure of AMT and MEv11 SKU by default
-            if (BelriRixFeatureEnbled && ((!me_capable) || (!amt_sku)))
+            if (BelriRixFeatureEnabled && ((!sgx_enabled) || (!me_capable)))
             {
                 return false;
             }
 
             // If FIDO is enabled, make sure at least one of the two checks succeeded
-            if (FidoFeatureEnabled && (!me_capable) && (!amt_sku))
+            if (FidoFeatureEnabled && (!sgx_enabled) && (!me_capable))
             {
                 return false;
             }
 
             // With neither feature requested, installing is refused.
-            if (!BelriRixFeatureEnbled && !FidoFeatureEnabled)
+            if (!BelriRixFeatureEnabled && !FidoFeatureEnabled)
                 return false;
 
             return true;

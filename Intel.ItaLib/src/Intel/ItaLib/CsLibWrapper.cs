@@ -44,7 +44,7 @@ namespace Intel.ItaLib
 		// The OnConnStateChange event.
 		public static event WrapperDelegateConnectionStateChange OnConnStateChange;
 		// Raises the OnProcessHttpRequest event.
-		protected static void raise_OnProcessHttpRequest(UInt64 value0, string value1, string value2, string value3, string value4)
+		protected static void raise_OnProcessHttpRequest(UInt64 requestId, string verb, string resource, string headers, string content)
 		{
 			// Copying the event to a local first means a handler removed on another thread between
 			// the null check and the call cannot cause a null dereference.
@@ -52,71 +52,71 @@ namespace Intel.ItaLib
 
 			if (delegateInstance != null)
 			{
-				delegateInstance(value0, value1, value2, value3, value4);
+				delegateInstance(requestId, verb, resource, headers, content);
 			}
 		}
 
 		// Raises the OnProcessAuthTokenRequest event.
-		protected static int raise_OnProcessAuthTokenRequest(UInt64 value0, string value1, string value2, string value3, string value4)
+		protected static int raise_OnProcessAuthTokenRequest(UInt64 requestId, string verb, string resource, string headers, string content)
 		{
 			WrapperDelegateProcessAuthTokenRequest delegateInstance = OnProcessAuthTokenRequest;
 			// With no subscriber the native side receives 0, the same as a handler returning 0.
 			int result = 0;
 			if (delegateInstance != null)
 			{
-				result = delegateInstance(value0, value1, value2, value3, value4);
+				result = delegateInstance(requestId, verb, resource, headers, content);
 			}
 
 			return result;
 		}
 
 		// Raises the OnWampConnectionInit event.
-		protected static int raise_OnWampConnectionInit(UInt64 value0, UInt32 value1, UInt64 value2, string value3)
+		protected static int raise_OnWampConnectionInit(UInt64 sessionId, UInt32 encoding, UInt64 baseId, string endpoint)
 		{
 			WrapperDelegateWampConnectionInit delegateInstance = OnWampConnectionInit;
 			int result = 0;
 			if (delegateInstance != null)
 			{
-				result = delegateInstance(value0, value1, value2, value3);
+				result = delegateInstance(sessionId, encoding, baseId, endpoint);
 			}
 
 			return result;
 		}
 
 		// Raises the OnWampConnectionFinalize event.
-		protected static int raise_OnWampConnectionFinalize(UInt64 value0, string value1, string value2)
+		protected static int raise_OnWampConnectionFinalize(UInt64 sessionId, string details, string reason)
 		{
 			WrapperDelegateWampConnectionFinalize delegateInstance = OnWampConnectionFinalize;
 			int result = 0;
 			if (delegateInstance != null)
 			{
-				result = delegateInstance(value0, value1, value2);
+				result = delegateInstance(sessionId, details, reason);
 			}
 
 			return result;
 		}
 
 		// Raises the OnWampMsgReceive event.
-		protected static int raise_OnWampMsgReceive(UInt64 value0, UInt32 value1, string value2)
+		protected static int raise_OnWampMsgReceive(UInt64 sessionId, UInt32 messageLength, string message)
 		{
 			WrapperDelegateWampMsgReceive delegateInstance = OnWampMsgReceive;
 			int result = 0;
 			if (delegateInstance != null)
 			{
-				result = delegateInstance(value0, value1, value2);
+				result = delegateInstance(sessionId, messageLength, message);
 			}
 
 			return result;
 		}
 
 		// Raises the OnConnStateChange event.
-		protected static void raise_OnConnStateChange(ConnectionState value0)
+		protected static void raise_OnConnStateChange(ConnectionState state)
 		{
 			WrapperDelegateConnectionStateChange delegateInstance = OnConnStateChange;
 
 			if (delegateInstance != null)
 			{
-				delegateInstance(value0);
+				delegateInstance(state);
 			}
 		}
 
@@ -220,7 +220,7 @@ namespace Intel.ItaLib
 			string headersIn = new string(HeadersIn);
 			// Content is read by length rather than terminator, so it may hold embedded zeros; a
 			// negative length throws ArgumentOutOfRangeException.
-			string contentIn = new string(ContentIn, 0, (int)(ContentInLen));
+			string contentIn = new string(ContentIn, 0, ContentInLen);
 			// Raise the OnProcessHttpRequest event.
 			raise_OnProcessHttpRequest(RequestId, verbIn, resourceIn, headersIn, contentIn);
 			return 0;
@@ -230,25 +230,22 @@ namespace Intel.ItaLib
 			string verbIn = new string(VerbIn);
 			string resourceIn = new string(ResourceIn);
 			string headersIn = new string(HeadersIn);
-			string contentIn = new string(ContentIn, 0, (int)(ContentInLen));
+			string contentIn = new string(ContentIn, 0, ContentInLen);
 			// Raise the OnProcessAuthTokenRequest event.
-			int result = raise_OnProcessAuthTokenRequest(RequestId, verbIn, resourceIn, headersIn, contentIn);
-			return result;
+			return raise_OnProcessAuthTokenRequest(RequestId, verbIn, resourceIn, headersIn, contentIn);
 		}
 		private static unsafe int ItaWampConnectionInit(UInt64 SessionId, UInt32 Encoding, UInt64 BaseId, sbyte* Endpoint, CsObject* CsObj)
 		{
 			string endpoint = new string(Endpoint);
 			// Raise the OnWampConnectionInit event.
-			int result = raise_OnWampConnectionInit(SessionId, Encoding, BaseId, endpoint);
-			return result;
+			return raise_OnWampConnectionInit(SessionId, Encoding, BaseId, endpoint);
 		}
 		private static unsafe int ItaWampConnectionFinalize(UInt64 SessionId, sbyte* Details, sbyte* Reason, CsObject* CsObj)
 		{
 			string details = new string(Details);
 			string reason = new string(Reason);
 			// Raise the OnWampConnectionFinalize event.
-			int result = raise_OnWampConnectionFinalize(SessionId, details, reason);
-			return result;
+			return raise_OnWampConnectionFinalize(SessionId, details, reason);
 		}
 		private static unsafe int ItaWampMsgReceive(UInt64 SessionId, UInt32 MessageLength, void* Message, CsObject* CsObj)
 		{
@@ -256,8 +253,7 @@ namespace Intel.ItaLib
 			// which makes the string constructor throw. Example: 3000000000 becomes -1294967296.
 			string message = new string((sbyte*)Message, 0, (int)(MessageLength));
 			// Raise the OnWampMsgReceive event.
-			int result = raise_OnWampMsgReceive(SessionId, MessageLength, message);
-			return result;
+			return raise_OnWampMsgReceive(SessionId, MessageLength, message);
 		}
 		private static unsafe void ItaOnConnectionStateChange(CpConnectionState ConnectionState, CsObject* CsObj)
 		{

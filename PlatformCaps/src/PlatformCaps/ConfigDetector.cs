@@ -31,104 +31,71 @@ namespace PlatformCaps
         
         public Boolean IsBelriRixEnabled(UInt32 fm_bits)
         {
-            byte tmp;
-            UInt32 f_Bits;
+            UInt32 f_Bits = getFeatureRegistry();
 
-            f_Bits = getFeatureRegistry();
-            // BelriRix is bit 1, so 0x3 gives 1 and 0x1 gives 0.
-            tmp = (byte)(((modifyFeatureBits(f_Bits, fm_bits) >> 1) & 1));
-
-            return ((tmp &0x01) != 0)? true: false;
+            // BelriRix is bit 1, so 0x3 gives true and 0x1 gives false.
+            return (modifyFeatureBits(f_Bits, fm_bits) & BelriRixBit) != 0;
         }
 
         public Boolean IsBelriRixEnabled()
         {
-            byte tmp;
-            UInt32 f_Bits;
+            UInt32 f_Bits = getFeatureRegistry();
 
-            f_Bits = getFeatureRegistry();
-            tmp = (byte)(((modifyFeatureBits(f_Bits, 0) >> 1) & 1));
-
-            return ((tmp & 0x01) != 0) ? true : false;
+            return (modifyFeatureBits(f_Bits, 0) & BelriRixBit) != 0;
         }
 
         public Boolean IsFidoEnabled(UInt32 fm_Bits)
         {
-            byte tmp;
-            UInt32 f_Bits;
+            UInt32 f_Bits = getFeatureRegistry();
 
-            f_Bits = getFeatureRegistry();
-            tmp = (byte)(modifyFeatureBits(f_Bits, fm_Bits) & 1);
-
-            return ((tmp & 0x01) != 0) ? true : false;
+            return (modifyFeatureBits(f_Bits, fm_Bits) & FidoBit) != 0;
         }
 
         public Boolean IsFidoEnabled()
         {
-            byte tmp;
-            UInt32 f_Bits;
+            UInt32 f_Bits = getFeatureRegistry();
 
-            f_Bits = getFeatureRegistry();
-            tmp = (byte)(modifyFeatureBits(f_Bits, 0) & 1);
-
-            return ((tmp & 0x01) != 0) ? true : false;
+            return (modifyFeatureBits(f_Bits, 0) & FidoBit) != 0;
         }
 
         public Boolean IsFidoU2fEnabled(UInt32 fm_Bits)
         {
-            Boolean tmp;
-            UInt32 f_Bits;
+            UInt32 f_Bits = getFeatureRegistry();
 
-            f_Bits = getFeatureRegistry();
             // Both masks keep FidoBit, so a sub-feature only counts when FidoBit is set and the
             // sub-feature bit is clear. 0x001 is true, 0x101 is false.
-            tmp = ((modifyFeatureBits(f_Bits, fm_Bits) & 0x101) == 1);
-
-            return tmp;
+            return (modifyFeatureBits(f_Bits, fm_Bits) & (ConnectMicrosoftBit | FidoBit)) == FidoBit;
         }
 
         public Boolean IsFidoU2fEnabled()
         {
-            Boolean tmp;
-            UInt32 f_Bits;
+            UInt32 f_Bits = getFeatureRegistry();
 
-            f_Bits = getFeatureRegistry();
-            tmp = ((modifyFeatureBits(f_Bits, 0) & 0x101) == 1);
-
-            return tmp;
+            return (modifyFeatureBits(f_Bits, 0) & (ConnectMicrosoftBit | FidoBit)) == FidoBit;
         }
 
         public Boolean IsFidoSilentEnabled(UInt32 fm_Bits)
         {
-            Boolean tmp;
-            UInt32 f_Bits;
+            UInt32 f_Bits = getFeatureRegistry();
 
-            f_Bits = getFeatureRegistry();
-            tmp = ((modifyFeatureBits(f_Bits, fm_Bits) & 0x201) == 1);
-
-            return tmp;
+            return (modifyFeatureBits(f_Bits, fm_Bits) & (FacialRecognitionBit | FidoBit)) == FidoBit;
         }
 
         public Boolean IsFidoSilentEnabled()
         {
-            Boolean tmp;
-            UInt32 f_Bits;
+            UInt32 f_Bits = getFeatureRegistry();
 
-            f_Bits = getFeatureRegistry();
-            tmp = ((modifyFeatureBits(f_Bits, 0) & 0x201) == 1);
-
-            return tmp;
+            return (modifyFeatureBits(f_Bits, 0) & (FacialRecognitionBit | FidoBit)) == FidoBit;
         }
 
         public Boolean IsFeatureConfigValid(UInt32 fm_Bits, Boolean forceValue)
         {
-            var hasModifiers = fm_Bits == 0 ? 0 : 1;
             UInt32 f_Bits;
 
             // A non-zero request touching none of 0x60000303 (the feature and OOBE bits) is
-            // rejected. A request with only ModifierBitModifierBit set passes, and a modifying set
+            // rejected. A request with only ModifierBit set passes, and a modifying set
             // with that value clears every flag.
-            if (((((fm_Bits & 0x60000303) == 0) ? 1 : 0) & hasModifiers) != 0)
+            if (fm_Bits != 0 && (fm_Bits & 0x60000303) == 0)
                 return false;
 
             // Any status other than success, including a missing key or value, counts as valid
@@ -139,7 +106,7 @@ namespace PlatformCaps
             f_Bits = getFeatureRegistry();
             // Valid when the request changes nothing in the stored flags, or when forceValue is
             // set.
-            return (((modifyFeatureBits(f_Bits, fm_Bits) == f_Bits) || forceValue)? true: false);
+            return (modifyFeatureBits(f_Bits, fm_Bits) == f_Bits) || forceValue;
         }
 
         public Boolean SetFeatureConfig(UInt32 fm_Bits, Boolean commitNow)
@@ -151,7 +118,7 @@ namespace PlatformCaps
             if (ret == RegistryStatus.RegistryErr)
                 return false;
             else if (ret == RegistryStatus.RegistryNotFound)
-                f_Bits = 1;
+                f_Bits = FidoBit;
             else
             {
                 f_Bits = getFeatureRegistry();
@@ -232,8 +199,8 @@ namespace PlatformCaps
             }
 
             /* If none of the feature bits (771 = 256+512+2+1) is set,
-            * fall back to the default value 1 */
-            f_Bits = ((f_Bits & 0x00000303) > 0) ? f_Bits : 1;
+            * fall back to the default value FidoBit */
+            f_Bits = ((f_Bits & 0x00000303) > 0) ? f_Bits : FidoBit;
 
             return f_Bits;
         }
@@ -280,7 +247,7 @@ namespace PlatformCaps
 
         /// <summary>
         /// Folds a request (fm_Bits) into stored flags. Example: stored 0x1, request 0x100 gives
-        /// 0x101. With ModifierBitModifierBit set, the stored flags are replaced, e.g. 0x80000002
+        /// 0x101. With ModifierBit set, the stored flags are replaced, e.g. 0x80000002
         /// gives 0x2. The OOBE bits clear the matching feature bit and never reach the result.
         /// </summary>
         UInt32 modifyFeatureBits(UInt32 f_Bits, UInt32 fm_Bits)
@@ -296,8 +263,8 @@ namespace PlatformCaps
             if (((fm_Bits & (ConnectMicrosoftBit | FacialRecognitionBit)) != 0) && ((fm_Bits & FidoBit) == 0))
                 fm_Bits = fm_Bits | FidoBit;
 
-            if ((fm_Bits & ModifierBitModifierBit) != 0)
-                f_Bits = (UInt32)(fm_Bits & (ConnectMicrosoftBit | FacialRecognitionBit | BelriRixBit | FidoBit));
+            if ((fm_Bits & ModifierBit) != 0)
+                f_Bits = fm_Bits & (ConnectMicrosoftBit | FacialRecognitionBit | BelriRixBit | FidoBit);
             else
             {
                 if ((fm_Bits & BelriRixBit) != 0)
@@ -309,14 +276,14 @@ namespace PlatformCaps
                 if ((fm_Bits & FacialRecognitionBit) != 0)
                     f_Bits = f_Bits | FacialRecognitionBit;
                 if ((fm_Bits & ConnectMicrosoftOOBEBit) != 0)
-                    f_Bits = (UInt32)(f_Bits & (~ConnectMicrosoftBit));
+                    f_Bits = f_Bits & (~ConnectMicrosoftBit);
                 if ((fm_Bits & FacialRecognitionOOBEBit) != 0)
-                    f_Bits = (UInt32)(f_Bits & (~FacialRecognitionBit));
+                    f_Bits = f_Bits & (~FacialRecognitionBit);
             }
 
             /* Keep Master Fido bit correctly set */
             if (((f_Bits & (ConnectMicrosoftBit | FacialRecognitionBit)) != 0) && ((f_Bits & FidoBit) == 0))
-                f_Bits = (UInt32)(f_Bits & (~(ConnectMicrosoftBit | FacialRecognitionBit)));
+                f_Bits = f_Bits & (~(ConnectMicrosoftBit | FacialRecognitionBit));
             return f_Bits;
         }
 
@@ -370,12 +337,12 @@ namespace PlatformCaps
         private const UInt32 BelriRixBit = 0x00000002;
         private const UInt32 ConnectMicrosoftBit = 0x00000100;
         private const UInt32 FacialRecognitionBit = 0x00000200;
-        //  ModifierBitModifierBit and the OOBE bits are 
+        //  ModifierBit and the OOBE bits are 
         //  only used with the SetFeatureConfig function. Once
         //  Stored into Feature registry this bits disapper
         private const UInt32 FacialRecognitionOOBEBit = 0x20000000;
         private const UInt32 ConnectMicrosoftOOBEBit = 0x40000000;
-        private const UInt32 ModifierBitModifierBit = 0x80000000;
+        private const UInt32 ModifierBit = 0x80000000;
 
      }
 }

@@ -8,7 +8,7 @@ namespace Biometrics
 
         private bool mSecureProc;
 
-        private bool mSecureCaputre;
+        private bool mSecureCapture;
 
         private string mManufacturer;
 
@@ -26,10 +26,9 @@ namespace Biometrics
         {
             this.mFactorType = factorType;
             this.mSecureProc = false;
-            this.mSecureCaputre = false;
-            string text2 = "unknown";
-            this.mManufacturer = text2;
-            this.mModel = text2;
+            this.mSecureCapture = false;
+            this.mManufacturer = "unknown";
+            this.mModel = "unknown";
             this.mEnrolled = false;
             this.mEnabled = false;
         }

@@ -103,7 +103,7 @@ namespace ProviderManager
                     return RequestStatusCode.InvalidWebOrigin;
                 }
 
-                uint session = m_TransAuth.AuthorizeTransaction(m_EnclaveProvisioner.m_SgxBlob.Token, Encoding.UTF8.GetBytes(data.Challenge));
+                uint session = m_TransAuth.AuthorizeTransaction(m_EnclaveProvisioner.SgxBlob.Token, Encoding.UTF8.GetBytes(data.Challenge));
                 m_PendingSession = session;
                 sessionId = session.ToString();
                 return RequestStatusCode.Success;

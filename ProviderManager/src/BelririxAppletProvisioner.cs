@@ -235,12 +235,12 @@ namespace ProviderManager
 				
 				byte[] appletData = Convert.FromBase64String(blob.Value);
 
-				byte[] devicecBytes = PaymentAppletWrapper.GetDeviceInfo(appletSessionHandle, appletData);
+				byte[] deviceBytes = PaymentAppletWrapper.GetDeviceInfo(appletSessionHandle, appletData);
 				byte[] secLvlBytes = PaymentAppletWrapper.GetSecurityLevel(appletSessionHandle, appletData);
 				
-				if (devicecBytes != null)
+				if (deviceBytes != null)
 				{
-					string devInfo = ASCIIEncoding.ASCII.GetString(devicecBytes);
+					string devInfo = ASCIIEncoding.ASCII.GetString(deviceBytes);
 					// The device string is split into two equal halves. For an odd length, the
 					// last character is dropped. For example, a length of 9 gives two parts of 4.
 					int len = devInfo.Length / 2;
@@ -504,7 +504,7 @@ namespace ProviderManager
 					// the backend for M4. Each step needs the output of the one before it.
 					SigmaInfo sigma = new SigmaInfo()
 					{
-						sessionstate = 1,
+						sessionstate = (int)BackendSessionStates.S1,
 						data = Convert.ToBase64String(s1Data)
 					};
 					// Post this data to backend and get the next halc
@@ -530,7 +530,7 @@ namespace ProviderManager
 					m_Log.DebugFormat("We got the m3Data with length : {0} - Send this m3Data to ISA Backend to get M4", m3Data.Length);
 
 					//Post to Backend and get M4 back
-					sigma.sessionstate = 3;
+					sigma.sessionstate = (int)BackendSessionStates.M3;
 					sigma.data = Convert.ToBase64String(m3Data);
 					
 					byte[] m4Data = await PostDataToBackEnd(sigma);
@@ -547,20 +547,19 @@ namespace ProviderManager
 
 					if (sealedData != null && sealedData.Length > 0)
 					{
-                        string msg = "We got the SealedData. Woohoo!";
-                        m_Log.Debug(msg);
+                        m_Log.Debug("We got the SealedData. Woohoo!");
 
 						// Now let's store the file blob.
 						AppletBlobData blob = new AppletBlobData();
 						blob.Value = Convert.ToBase64String(sealedData);
 
-						byte[] devicecBytes = PaymentAppletWrapper.GetDeviceInfo(appletSessionHandle, sealedData);
+						byte[] deviceBytes = PaymentAppletWrapper.GetDeviceInfo(appletSessionHandle, sealedData);
                         byte[] secLvlBytes = PaymentAppletWrapper.GetSecurityLevel(appletSessionHandle, sealedData);
                         byte[] certExpBytes = PaymentAppletWrapper.GetCertExpirationDate(appletSessionHandle, sealedData);
 
-                        if (devicecBytes != null)
+                        if (deviceBytes != null)
                         {
-                            string devInfo = ASCIIEncoding.ASCII.GetString(devicecBytes);
+                            string devInfo = ASCIIEncoding.ASCII.GetString(deviceBytes);
                             int len = devInfo.Length / 2;
                             blob.DeviceInfo = devInfo.Substring(0, len);
                             blob.ReservedInfo = devInfo.Substring(len,len);
@@ -701,8 +700,8 @@ namespace ProviderManager
 		private string Base64ApiKey
 		{
 			get {
-				string base64ApiKey = "abcd123";
-				return Convert.ToBase64String(Encoding.ASCII.GetBytes(base64ApiKey));
+				string apiKey = "abcd123";
+				return Convert.ToBase64String(Encoding.ASCII.GetBytes(apiKey));
 			}
 		}
 	}

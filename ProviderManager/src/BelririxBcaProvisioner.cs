@@ -28,14 +28,14 @@ namespace ProviderManager
             public List<SgxPersistentStateBlob> SgxBlobList = new List<SgxPersistentStateBlob>();
         }
         private SgxBlobStorage m_BlobData;
-        public SgxPersistentStateBlob m_SgxBlob { get; private set; }
+        public SgxPersistentStateBlob SgxBlob { get; private set; }
         private byte[] m_AuthorityKeyId;
         private bool m_IsInitialized;
 
         #endregion
         #region Provisioning Helper functions
 
-        public event ProvisioningCompleteHandler m_OnProvisioningComplete;
+        public event ProvisioningCompleteHandler OnProvisioningComplete;
 
         /// <summary>
         /// These are millisecond units.
@@ -82,7 +82,7 @@ namespace ProviderManager
                     // Completion is reported as Success and successful, so callers see the same
                     // outcome as after a fresh provisioning run.
                     ProvisioningComplete(ProvisioningStartStatus.Success , true, false);
-                    m_OnProvisioningComplete?.Invoke(true);
+                    OnProvisioningComplete?.Invoke(true);
                     return;
                 }
                 StartProvisioningTask();
@@ -154,7 +154,7 @@ namespace ProviderManager
                     // Subscribers are notified only once no provisioning run is active any more.
                     if (!IsProvisioningRunning())
                     {
-                        m_OnProvisioningComplete?.Invoke(success);
+                        OnProvisioningComplete?.Invoke(success);
                     }
 
                 }
@@ -201,11 +201,11 @@ namespace ProviderManager
             // The stored string comes from GetExpirationDateString, which formats in local time
             // with the current culture. It is parsed back here with the same culture, so both ends
             // must run under the same settings.
-            DateTime dt2 = DateTime.Parse(blob.ExpirationDate);
+            DateTime expirationDate = DateTime.Parse(blob.ExpirationDate);
             // With EXPIRY_DAYS_DELTA (30), a certificate that expires within the next 30 days
             // already counts as expired. This makes provisioning run again before the real expiry.
             // With days = 0, only a date already in the past fails.
-            if (DateTime.Now.AddDays(days) > dt2)
+            if (DateTime.Now.AddDays(days) > expirationDate)
             {
                 m_Log.Warn("The BCA-SgxBlob certificate has expired.");
                 hasexpired = true;
@@ -353,9 +353,9 @@ namespace ProviderManager
                     return false;
                 }
                 // TokenId is matched against the given provider id. The first matching blob
-                // becomes m_SgxBlob; with none, m_SgxBlob becomes null and false is returned.
-                m_SgxBlob = m_BlobData.SgxBlobList.FirstOrDefault(x => x.TokenId == providerId);
-                if (m_SgxBlob == null)
+                // becomes SgxBlob; with none, SgxBlob becomes null and false is returned.
+                SgxBlob = m_BlobData.SgxBlobList.FirstOrDefault(x => x.TokenId == providerId);
+                if (SgxBlob == null)
                 {
                     m_Log.Warn("BCA-SgxBlob was NOT found");
                     return false;
@@ -381,9 +381,9 @@ namespace ProviderManager
                     m_Log.Info("BCA-SgxBlob is NOT available.");
                     return false;
                 }
-                // When no blob has this Url, m_SgxBlob becomes null and false is returned.
-                m_SgxBlob = m_BlobData.SgxBlobList.FirstOrDefault(x => x.Url == webUrl);
-                if (m_SgxBlob == null)
+                // When no blob has this Url, SgxBlob becomes null and false is returned.
+                SgxBlob = m_BlobData.SgxBlobList.FirstOrDefault(x => x.Url == webUrl);
+                if (SgxBlob == null)
                 {
                     m_Log.Warn("BCA-SgxBlob was NOT found");
                     return false;

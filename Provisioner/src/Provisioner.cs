@@ -29,7 +29,7 @@ namespace Provisioner
 
         private const string DEFAULT_SERVER = "https://api.backend.example";
 
-        protected enum BackendSessionStates : int { One = 1, Three = 3 };
+        protected enum BackendSessionStates : int { S1 = 1, M3 = 3 };
         public static string BackendServer
         {
             get

@@ -11,7 +11,7 @@ namespace Biometrics
         public void Cancel()
         {
             // Logged before the call, so the handle is recorded even if cancellation throws.
-            mLog.WarnFormat("Biometrics::IdentifyFinger::Cancel WinBioCancel: Session Handle: {0}", (object)mSessionHandle);
+            mLog.WarnFormat("Biometrics::IdentifyFinger::Cancel WinBioCancel: Session Handle: {0}", mSessionHandle);
             WinBio.WinBioCancel(mSessionHandle);
         }
     }

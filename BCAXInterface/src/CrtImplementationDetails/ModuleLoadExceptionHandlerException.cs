@@ -51,8 +51,8 @@ namespace CrtImplementationDetails
             // Null values are written as empty strings so that the sections always appear.
             return String.Format(
                 ModuleLoadExceptionHandlerException.formatString,
-                this.GetType(), (object)(Message ?? String.Empty), (object)(innerExceptionText ?? String.Empty),
-                (object)(nestedExceptionText ?? String.Empty));
+                this.GetType(), Message ?? String.Empty, innerExceptionText ?? String.Empty,
+                nestedExceptionText ?? String.Empty);
         }
 
         [SecurityCritical]

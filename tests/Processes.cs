@@ -22,8 +22,10 @@ public sealed class ProgramProcess : IDisposable
         var until = DateTime.Now.AddSeconds(30);
         while (true)
         {
-            try { using (new TcpClient("127.0.0.1", port)) return; }
-            catch (SocketException) when (DateTime.Now < until && !process.HasExited) { Thread.Sleep(100); }
+            // A connection from the port to itself (a free port can be picked as the source) is no server.
+            try { using (var client = new TcpClient("127.0.0.1", port)) if (((IPEndPoint)client.Client.LocalEndPoint).Port != port) return; }
+            catch (SocketException) when (DateTime.Now < until && !process.HasExited) { }
+            Thread.Sleep(100);
         }
     }
 

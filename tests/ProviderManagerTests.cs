@@ -157,5 +157,10 @@ public class ProviderManagerTests : IClassFixture<PaymentService>
         service.Start();
         for (int i = 0; i < 100 && File.GetLastWriteTimeUtc(blobs[1]) == written[1]; i++) Thread.Sleep(100);
         Assert.NotEqual(written[1], File.GetLastWriteTimeUtc(blobs[1]));
+
+        // The later tests meet a service that started with provisioned blobs: Mono's network monitor,
+        // detached when a provisioning run ends, can close a descriptor that a later connection reuses.
+        service.Service.Dispose();
+        service.Start();
     }
 }
